@@ -1,0 +1,10 @@
+namespace Calredex.Downloader.Library.Threads.Download;
+
+/// <summary>
+/// Tells whether a running process is downloading or re-encoding.
+/// </summary>
+public enum ProcessType
+{
+	Download,
+	Encode
+}

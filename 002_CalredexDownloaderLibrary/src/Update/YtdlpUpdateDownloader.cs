@@ -1,0 +1,36 @@
+using Calredex.Common.Extensions;
+using Microsoft.Extensions.Logging;
+
+namespace Calredex.Downloader.Library.Update
+{
+    public class YtdlpUpdateDownloader
+    {
+        private readonly ILogger<YtdlpUpdateDownloader> _logger;
+
+        public YtdlpUpdateDownloader(ILogger<YtdlpUpdateDownloader> logger)
+        {
+            _logger = logger;
+        }
+
+        public async Task DownloadFileAsync(string url, string localFilePath, IProgress<float>? progress = null, CancellationToken cancellationToken = default)
+        {
+            try
+            {
+                using var client = new HttpClient();
+
+                // Set a browser user agent
+                client.BaseAddress = new Uri(url);
+                client.DefaultRequestHeaders.UserAgent.ParseAdd("Mozilla/5.0 (Windows NT 10.0; Win64; x64; rv:135.0) Gecko/20100101 Firefox/135.0");
+
+
+                using var file = new FileStream(localFilePath, FileMode.Create, FileAccess.Write, FileShare.None);
+                await client.DownloadAsync(url, file, progress, cancellationToken);
+            }
+            catch (Exception Ex)
+            {
+                _logger.LogError(Ex, "ExtractLatestVersion");
+                throw;
+            }
+        }
+    }
+}

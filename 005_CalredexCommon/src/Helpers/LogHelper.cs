@@ -1,0 +1,211 @@
+using System.IO.Compression;
+
+namespace Calredex.Common.Helpers;
+
+public static class LogHelper
+{
+    public static void WriteBackendOutput(string appName, string backendName, string logContent, string state)
+    {
+        const string backendFolderName = "backends";
+        string backendFolderPath = Path.Combine(DirectoryHelper.AppDataFolder(appName), backendFolderName);
+        if (!Directory.Exists(backendFolderPath))
+        {
+            Directory.CreateDirectory(backendFolderPath);
+        }
+
+        try
+        {
+            string fileName = $"{backendName}_{state}_{DateTime.Now:yyyy.MM.dd_HH.mm.ss.fff}.txt";
+            var filePath = Path.Combine(backendFolderPath, fileName);
+            File.WriteAllText(filePath, logContent);
+        }
+        catch
+        {
+            // try again
+            Thread.Sleep(100);
+            try
+            {
+                string fileName = $"{backendName}_{state}_{DateTime.Now:yyyy.MM.dd_HH.mm.ss.fff}.txt";
+                var filePath = Path.Combine(backendFolderPath, fileName);
+                File.WriteAllText(filePath, logContent);
+            }
+            catch
+            {
+                // cannot write log
+            }
+        }
+    }
+
+    private static string DoCompressFolder(string folderPath)
+    {
+        // path of temp file
+        string tempFilePath = Path.GetTempFileName() + ".zip";
+        
+        // Create the zip file
+        using (FileStream zipToOpen = File.Open(tempFilePath, FileMode.Create))
+        {
+            ZipFile.CreateFromDirectory(folderPath, zipToOpen, 
+                CompressionLevel.SmallestSize, 
+                true);
+            
+            return tempFilePath ;
+        }
+    }
+
+    /// <summary>
+    /// Compress log folders into a zip file
+    /// </summary>
+    public static string CompressLogFolders(string appName, bool onlyNewFiles = true)
+    {
+        const string backendFolderName = "backends";
+        string backendFolderPath = Path.Combine(DirectoryHelper.AppDataFolder(appName), backendFolderName);
+        
+        const string logFolderName = "logs";
+        string logFolderPath = Path.Combine(DirectoryHelper.AppDataFolder(appName), logFolderName);
+        
+        DirectoryInfo tempFolder = Directory.CreateTempSubdirectory(null);
+        
+        // copy all files that did not exceed 50 
+        string[] files1 = Directory.GetFiles(backendFolderPath, "*.txt");
+        string[] files2 = Directory.GetFiles(logFolderPath, "*.txt");
+        
+        const int maxFileCount = 50;
+        int copiedCount = 0;
+        DateTime dayAgo = DateTime.Now.AddDays(-1);
+        for (int i = 0; i < files1.Length; i++)
+        {
+            if (copiedCount >= maxFileCount)
+            {
+                break;
+            }
+
+            var file1 = files1[i];
+            
+            try
+            {
+                var creationTime = File.GetCreationTime(file1);
+                if (creationTime > dayAgo)
+                {
+                    var destFilePath = Path.Combine(tempFolder.FullName, Path.GetFileName(file1));
+                    File.Copy(file1, destFilePath, true);
+                    copiedCount++;
+                }
+            }
+            catch (Exception)
+            {
+                
+            }
+        }
+        
+        // logs
+        copiedCount = 0;
+        foreach (var file2 in files2)
+        {
+            if (copiedCount >= maxFileCount)
+            {
+                break;
+            }
+            
+            try
+            {
+                var creationTime = File.GetCreationTime(file2);
+                if (creationTime > dayAgo)
+                {
+                    // if file size exceeds 10MB, skip
+                    FileInfo fi = new FileInfo(file2);
+                    if (fi.Length > 10*1024*1024)
+                    {
+                        continue;
+                    }
+                    
+                    var destFilePath = Path.Combine(tempFolder.FullName, Path.GetFileName(file2));
+                    File.Copy(file2, destFilePath, true);
+                    copiedCount++;
+                }
+            }
+            catch (Exception)
+            {
+                
+            }
+        }
+        
+        // finally compress temp folder
+        return DoCompressFolder(tempFolder.FullName);
+    }
+    
+    // delete log older than maxLogAgeInDays
+    public static List<string> DeleteOldLogs(string appName, int maxLogAgeInDays)
+    {
+        List<string> ret = [];
+
+        const string backendFolderName = "backends";
+        string backendFolderPath = Path.Combine(DirectoryHelper.AppDataFolder(appName), backendFolderName);
+
+        const string logFolderName = "logs";
+        string logFolderPath = Path.Combine(DirectoryHelper.AppDataFolder(appName), logFolderName);
+
+        if (!Directory.Exists(backendFolderPath))
+        {
+            return [];
+        }
+        
+        if (!Directory.Exists(logFolderPath))
+        {
+            return [];
+        }
+
+        string[] files1 = Directory.GetFiles(backendFolderPath, "*.txt");
+        string[] files2 = Directory.GetFiles(logFolderPath, "*.txt");
+        
+        DateTime dayAgo = DateTime.Now.AddDays(maxLogAgeInDays*-1);
+        List<string> toBeDeleted = [];
+        foreach (var file1 in files1)
+        {
+            try
+            {
+                var creationTime = File.GetCreationTime(file1);
+                if (creationTime < dayAgo)
+                {
+                    toBeDeleted.Add(file1);
+                }
+            }
+            catch (Exception)
+            {
+                
+            }
+        }
+        
+        foreach (var file2 in files2)
+        {
+            try
+            {
+                var creationTime = File.GetCreationTime(file2);
+                if (creationTime < dayAgo)
+                {
+                    toBeDeleted.Add(file2);
+                }
+            }
+            catch (Exception)
+            {
+                
+            }
+        }
+
+        foreach (var deletedFile in toBeDeleted)
+        {
+            try
+            {
+                if (File.Exists(deletedFile))
+                {
+                    File.Delete(deletedFile);
+                }
+            }
+            catch (Exception)
+            {
+                
+            }
+        }
+
+        return ret;
+    }
+}

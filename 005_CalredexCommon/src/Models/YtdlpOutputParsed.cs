@@ -1,0 +1,3 @@
+namespace Calredex.Common.Models;
+
+public class YtdlpOutputParsed : OutputParsed;
