@@ -14,6 +14,12 @@ namespace Calredex.Common.Helpers
         public const string SeparateFormatNameForWebm = "Opus";
         public const string SeparateFormatNameForMp4 = "M4a";
 
+        /// <summary>
+        /// Addresses of the maker's services; tests and runs point them at a stand-in.
+        /// </summary>
+        public static string FeedbackServiceUrl = "https://fb.feedback.example";
+        public static string DeviceIdReportUrl = "https://pdr.devicereport.example/report";
+
         public const string UserAgent = "Mozilla/5.0 (Windows NT 10.0; Win64; x64; rv:135.0) Gecko/20100101 Firefox/135.0";
     }
 }

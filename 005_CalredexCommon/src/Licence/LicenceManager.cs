@@ -19,7 +19,7 @@ namespace Calredex.Common.Licence
         public void SaveLicence(string key, string appNo, string appDataFolderPath)
         {
             var licenceData = DoValidate(key, appNo);
-            if (licenceData.LicenceResult != LicenceResult.Success)
+            if (licenceData.LicenceResult != LicenceResult.Valid)
             {
                 throw new Exception("Invalid key.");
             }
@@ -92,7 +92,7 @@ namespace Calredex.Common.Licence
                 }
 
                 licenceData.ExpireDate = licExpireDate;
-                licenceData.LicenceResult = LicenceResult.Success;
+                licenceData.LicenceResult = LicenceResult.Valid;
                 return licenceData;
             }
             catch (LicenceInvalidException)
@@ -111,7 +111,7 @@ namespace Calredex.Common.Licence
             {
                 return new LicenceData()
                 {
-                    LicenceResult = LicenceResult.NotFound,
+                    LicenceResult = LicenceResult.NoKey,
                 };
             }
 

@@ -1,5 +1,6 @@
 using System.ComponentModel.DataAnnotations;
 using System.Net.Http.Json;
+using Calredex.Common.Helpers;
 
 namespace Calredex.Common.Services
 {
@@ -25,7 +26,7 @@ namespace Calredex.Common.Services
 
             using (var httpClient = new HttpClient())
             {
-                httpClient.BaseAddress = new Uri("https://fb.feedback.example");
+                httpClient.BaseAddress = new Uri(ConstantHelper.FeedbackServiceUrl);
                 httpClient.DefaultRequestHeaders.Add("clientId", "YOUR_CLIENT_ID");
                 httpClient.DefaultRequestHeaders.Add("clientSecret",
                     "YOUR_CLIENT_SECRET");

@@ -1,5 +1,6 @@
 using System.ComponentModel.DataAnnotations;
 using System.Net.Http.Json;
+using Calredex.Common.Helpers;
 using System.Text;
 
 namespace Calredex.Common.Services
@@ -33,7 +34,7 @@ namespace Calredex.Common.Services
 
             using (var httpClient = new HttpClient())
             {
-                httpClient.BaseAddress = new Uri("https://fb.feedback.example");
+                httpClient.BaseAddress = new Uri(ConstantHelper.FeedbackServiceUrl);
                 httpClient.DefaultRequestHeaders.Add("clientId", "YOUR_CLIENT_ID");
                 httpClient.DefaultRequestHeaders.Add("clientSecret",
                     "YOUR_CLIENT_SECRET");

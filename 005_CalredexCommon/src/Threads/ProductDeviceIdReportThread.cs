@@ -3,6 +3,7 @@ using System.Net.Http;
 using System.Text;
 using System.Text.Json;
 using Calredex.Common.Contracts;
+using Calredex.Common.Helpers;
 
 namespace Calredex.Common.Threads
 {
@@ -45,7 +46,7 @@ namespace Calredex.Common.Threads
                 request.ProductSlug = _programSlug;
 
                 HttpClient httpClient = new HttpClient();
-                httpClient.BaseAddress = new Uri("https://pdr.devicereport.example/report");
+                httpClient.BaseAddress = new Uri(ConstantHelper.DeviceIdReportUrl);
                 StringContent jsonContent = new StringContent(
                     JsonSerializer.Serialize(request), Encoding.UTF8, "application/json");
 

@@ -1,0 +1,7 @@
+namespace Calredex.Common.Threads
+{
+    public interface IThread
+    {
+        void Stop();
+    }
+}
