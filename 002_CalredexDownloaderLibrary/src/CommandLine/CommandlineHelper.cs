@@ -28,11 +28,11 @@ namespace Calredex.Downloader.Library.CommandLine
                 // licence.
                 if (!string.IsNullOrEmpty(userName) &&
                     !string.IsNullOrEmpty(password) &&
-                    licenceResult == LicenceResult.Ok)
+                    licenceResult == LicenceResult.Valid)
                 {
                     userPasswordCommandAddon = $"-u \"{EscapeArgument(userName)}\" -p \"{EscapeArgument(password)}\"";
                 }
-                else if (browserIndex > 0 && licenceResult == LicenceResult.Ok)
+                else if (browserIndex > 0 && licenceResult == LicenceResult.Valid)
                 {
 
                     // Here the browser comes from ConstantHelper.Browsers by index and is not
@@ -52,11 +52,11 @@ namespace Calredex.Downloader.Library.CommandLine
 
                 if (!string.IsNullOrEmpty(userName) &&
                     !string.IsNullOrEmpty(password) &&
-                    licenceResult == LicenceResult.Ok)
+                    licenceResult == LicenceResult.Valid)
                 {
                     userPasswordCommandAddon = $"-u \"{EscapeArgument(userName)}\" -p \"{EscapeArgument(password)}\"";
                 }
-                else if (!string.IsNullOrEmpty(browser) && licenceResult == LicenceResult.Ok)
+                else if (!string.IsNullOrEmpty(browser) && licenceResult == LicenceResult.Valid)
                 {
                     userPasswordCommandAddon = $"--cookies-from-browser \"{EscapeArgument(browser)}\"";
                 }

@@ -13,7 +13,7 @@ public static class ApiHelper
     /// Base address of the cache service; both the link lookup and the failure report build their
     /// request URLs from it.
     /// </summary>
-    const string ServiceUrl = "https://vi.videocache.example";
+    public static string ServiceUrl = "https://vi.videocache.example";
 
     public static string GetLinkFromCache(string link)
     {

@@ -11,7 +11,7 @@ namespace Calredex.Downloader.Library.Update
 
     public class YtdlpUpdateExtractHelper
     {
-        private const string YtdlpReleasesPage = "https://update.example/ytdlp";
+        public static string YtdlpReleasesPage = "https://update.example/ytdlp";
         private readonly ILogger<YtdlpUpdateExtractHelper> _logger;
 
         public YtdlpUpdateExtractHelper(ILogger<YtdlpUpdateExtractHelper> logger)

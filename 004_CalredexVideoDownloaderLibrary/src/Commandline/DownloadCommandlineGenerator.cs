@@ -23,7 +23,7 @@ public class DownloadCommandlineGenerator : IDownloadCommandlineGenerator
 
         if (videoItem.VideoItem.SelectedStream.NeedsSeperateVideoDownload)
         {
-            if (embedCoverArt && videoItem.VideoItem.SelectedStream.StreamType != StreamType.OnlyAudio)
+            if (embedCoverArt && videoItem.VideoItem.SelectedStream.StreamType != StreamType.AudioOnly)
             {
                 // With embedCoverArt fixed to true, any non-audio stream needing separate video
                 // gets "+ba", so the else branch only runs for audio-only streams.
@@ -70,7 +70,7 @@ public class DownloadCommandlineGenerator : IDownloadCommandlineGenerator
 			return " ";
 		}
 
-		if (videoListItem.VideoItem.SelectedStream!.StreamType == StreamType.OnlyAudio)
+		if (videoListItem.VideoItem.SelectedStream!.StreamType == StreamType.AudioOnly)
 		{
 			return " ";
 		}
@@ -146,7 +146,7 @@ public class DownloadCommandlineGenerator : IDownloadCommandlineGenerator
         accountManager.LoadAccounts();
 
 		// Stored accounts are only applied with a successful licence.
-		var account = licenceResult == LicenceResult.Success ? accountManager?.GetFromUrl(videoItem.VideoItem.Url) : null;
+		var account = licenceResult == LicenceResult.Valid ? accountManager?.GetFromUrl(videoItem.VideoItem.Url) : null;
 
 		string userName = account?.UserName ?? string.Empty;
 		string password = account?.Password ?? string.Empty;
@@ -166,7 +166,7 @@ public class DownloadCommandlineGenerator : IDownloadCommandlineGenerator
 		}
 
 		// Sponsor skipping also needs a successful licence.
-		if (licenceResult == LicenceResult.Success && skipSponsor == true)
+		if (licenceResult == LicenceResult.Valid && skipSponsor == true)
 		{
 			commandLineBuilder.Append(" --sponsorblock-remove all");
 		}

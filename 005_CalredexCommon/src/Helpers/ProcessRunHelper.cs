@@ -6,15 +6,16 @@ namespace Calredex.Common.Helpers
     {
         public int ExitCode { get; set; }
         public string Output { get; set; } = string.Empty;
+        public string ErrorOutput { get; set; } = string.Empty;
     }
 
     public static class ProcessRunHelper
     {
         /// <summary>
-        /// Runs a program to its end and returns its exit code and standard output. The file name
-        /// may come wrapped in quotes.
+        /// Runs a program to its end and returns its exit code and outputs. The file name may come
+        /// wrapped in quotes; started is handed the running process, so a caller can end it.
         /// </summary>
-        public static ProcessRunResult Run(string fileName, string arguments)
+        public static ProcessRunResult Run(string fileName, string arguments, Action<Process>? started = null)
         {
             using var process = new Process
             {
@@ -31,12 +32,13 @@ namespace Calredex.Common.Helpers
             };
 
             process.Start();
+            started?.Invoke(process);
             var errorOutput = process.StandardError.ReadToEndAsync();
             var output = process.StandardOutput.ReadToEnd();
             process.WaitForExit();
             errorOutput.Wait();
 
-            return new ProcessRunResult { ExitCode = process.ExitCode, Output = output };
+            return new ProcessRunResult { ExitCode = process.ExitCode, Output = output, ErrorOutput = errorOutput.Result };
         }
 
         /// <summary>

@@ -41,7 +41,7 @@ public class DownloadThread : IThread
     public bool IsDone => _isDone;
     private string _downloadedFilePath = string.Empty;
     private int _retryCount;
-    private LicenceResult _licenceResult = LicenceResult.Free;
+    private LicenceResult _licenceResult = LicenceResult.NoKey;
     private string _programName = "CalredexAudioDownloader";
     private CommandLineResult _commandLineResult = new();
     private ProcessType _processType;

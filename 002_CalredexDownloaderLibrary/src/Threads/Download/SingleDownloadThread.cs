@@ -47,7 +47,7 @@ public class SingleDownloadThread : IThread
     private string _downloadedFilePath = string.Empty;
     private Process _process = null!;
 
-    private LicenceValidator.LicenceResult _licenceResult = LicenceValidator.LicenceResult.Free;
+    private LicenceValidator.LicenceResult _licenceResult = LicenceValidator.LicenceResult.NoKey;
     private bool _isStoppedByUser;
     private SingleDownloadThreadState _state = SingleDownloadThreadState.Downloading;
     private string _programName = "CalredexAudioDownloader";

@@ -3,7 +3,6 @@ using Calredex.Downloader.Library.Update;
 using Calredex.Common.Helpers;
 using Calredex.Common.Threads;
 using Calredex.LicenceValidator;
-using Calredex.Downloader.Library.Exceptions;
 
 namespace Calredex.Downloader.Library.Threads.Update
 {
@@ -24,7 +23,7 @@ namespace Calredex.Downloader.Library.Threads.Update
         public void Start(string ytDlpFilePath, LicenceResult licenceResult)
         {
             // Allow new version check only for licenced copies
-            if (licenceResult != LicenceResult.Success)
+            if (licenceResult != LicenceResult.Valid)
             {
                 OnDone?.Invoke(this, $"No auto update checks for unlicenced copies.");
                 return;

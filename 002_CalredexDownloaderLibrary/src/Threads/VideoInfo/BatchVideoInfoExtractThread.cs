@@ -19,7 +19,7 @@ namespace Calredex.Downloader.Library.Threads.VideoInfo
 
         private List<string> _urls = new();
         private bool _treatAsSingleVideo;
-        private LicenceResult _licenceResult = LicenceResult.ErrorUnknown;
+        private LicenceResult _licenceResult = LicenceResult.NoKey;
         private int _browserIndex;
         private int _thumbnailWidth = 100;
         private string _proxy = string.Empty;
@@ -82,7 +82,7 @@ namespace Calredex.Downloader.Library.Threads.VideoInfo
             PlaylistResult playlistResult = new();
             for (int linkIndex = 0; linkIndex < _urls.Count; linkIndex++)
             {
-                if (_stoppedByUser || _licenceResult != LicenceResult.Success && linkIndex > 4)
+                if (_stoppedByUser || _licenceResult != LicenceResult.Valid && linkIndex > 4)
                 {
                     break;
                 }
@@ -168,7 +168,7 @@ namespace Calredex.Downloader.Library.Threads.VideoInfo
                 }
                 OnProgress?.Invoke(this, index + 1, _urls.Count);
 
-                if (_licenceResult != LicenceResult.Success && index > 4)
+                if (_licenceResult != LicenceResult.Valid && index > 4)
                 {
                     break;
                 }

@@ -18,7 +18,7 @@ namespace Calredex.Downloader.Library.Threads.VideoInfo
         private readonly ThumbDownloadHandler _thumbDownloadHandler;
 
         private string _url = string.Empty;
-        private LicenceResult _licenceResult = LicenceResult.ErrorUnknown;
+        private LicenceResult _licenceResult = LicenceResult.NoKey;
         private int _browserIndex;
         private int _thumbnailWidth = 100;
         private string _proxy = string.Empty;

@@ -23,7 +23,7 @@ namespace Calredex.Downloader.Library.Threads.VideoInfo
         public event OnErrorDelegate? OnError;
 
         private string _url = string.Empty;
-        private LicenceValidator.LicenceResult _licenceResult = LicenceValidator.LicenceResult.NoData;
+        private LicenceValidator.LicenceResult _licenceResult = LicenceValidator.LicenceResult.NoKey;
         private int _browserIndex;
         private int _thumbnailWidth = 100;
         private string _proxy = string.Empty;
