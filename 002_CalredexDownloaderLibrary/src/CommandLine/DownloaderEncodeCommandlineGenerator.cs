@@ -1,6 +1,7 @@
 using System.IO;
 using Calredex.Common.Helpers;
 using Calredex.Downloader.Library.CommandLine.Providers;
+using Calredex.Downloader.Library.Config;
 using Calredex.Downloader.Library.Conversion;
 using Calredex.LicenceValidator;
 
@@ -10,7 +11,7 @@ namespace Calredex.Downloader.Library.CommandLine
     {
         public string GetEncodeCommandline(VideoConversionProfile videoConversionProfile, LicenceResult licenceResult, string intputFilePath)
         {
-            string rawTransCode = DoGetRawCommandLine(videoConversionProfile);
+            string[] rawTransCodes = DoGetRawCommandLine(videoConversionProfile);
             // The output keeps the input folder and base name and takes FileFormat as the
             // extension; an existing file gets an index added.
             var outfilePath = Path.Combine(Path.GetDirectoryName(intputFilePath), Path.GetFileNameWithoutExtension(intputFilePath)) + "." + videoConversionProfile.FileFormat;
@@ -18,33 +19,36 @@ namespace Calredex.Downloader.Library.CommandLine
             {
                 outfilePath = OutputFilePathHelper.AddIndexToFileName(outfilePath);
             }
-            // An empty template, as for Original, makes this return an empty string.
-            return string.Format(rawTransCode, intputFilePath, outfilePath);
+            // Every line but the last runs here, in order; the caller runs the last one. An empty
+            // template, as for Original, makes this return an empty string.
+            for (int index = 0; index < rawTransCodes.Length - 1; index++)
+            {
+                ProcessRunHelper.Run(YoutubeSdkConfig.Instance.FFmpeg, string.Format(rawTransCodes[index], intputFilePath, outfilePath));
+            }
+            return string.Format(rawTransCodes[rawTransCodes.Length - 1], intputFilePath, outfilePath);
         }
 
-        private static string DoGetRawCommandLine(VideoConversionProfile videoConversionProfile)
+        private static string[] DoGetRawCommandLine(VideoConversionProfile videoConversionProfile)
         {
             switch (videoConversionProfile.TargetDevice)
             {
                 case VideoConversionProfile.TargetDevices.Original:
-                    return string.Empty;
+                    return new[] { string.Empty };
 
                 case VideoConversionProfile.TargetDevices.Computer:
-                    // Only the first line is used, so a two-pass PC profile loses its second pass
-                    // and a GIF gets only the palette step.
-                    return new CommandLineProvidePc().GetCommandLine(videoConversionProfile)[0];
+                    return new CommandLineProvidePc().GetCommandLine(videoConversionProfile);
                 
                 case VideoConversionProfile.TargetDevices.ThreeGP:
-                    return new CommadLineProvider3Gp().GetCommandLine(videoConversionProfile)[0];
+                    return new CommadLineProvider3Gp().GetCommandLine(videoConversionProfile);
 
                 case VideoConversionProfile.TargetDevices.TV:
-                    return new CommandLineProviderTv().GetCommandLine(videoConversionProfile)[0];
+                    return new CommandLineProviderTv().GetCommandLine(videoConversionProfile);
 
                 case VideoConversionProfile.TargetDevices.Gif:
-                    return new CommandLineProviderGif().GetCommandLine(videoConversionProfile)[0];                
+                    return new CommandLineProviderGif().GetCommandLine(videoConversionProfile);                
 
                 default:
-                    return string.Empty;
+                    return new[] { string.Empty };
             }
         }
 

@@ -201,11 +201,11 @@ public class DownloadCommandlineGenerator : IDownloadCommandlineGenerator
 		if (videoItem.VideoItem.PlaylistIndex.HasValue)
 		{
 			// Playlist items get a two-digit index prefix, e.g. 3 becomes "03".
-			commandLineBuilder.Append($" -o \"{outputFolder}\\{videoItem.VideoItem.PlaylistIndex.Value.ToString("D2")} - %(title)s - %(id)s.{DoGetExtenion(videoItem.VideoItem.SelectedStream!.OutputFileExt)}\" {DoQuoteArgument(videoItem.VideoItem.Url)}");
+			commandLineBuilder.Append($" -o \"{outputFolder}{Path.DirectorySeparatorChar}{videoItem.VideoItem.PlaylistIndex.Value.ToString("D2")} - %(title)s - %(id)s.{DoGetExtenion(videoItem.VideoItem.SelectedStream!.OutputFileExt)}\" {DoQuoteArgument(videoItem.VideoItem.Url)}");
 		}
 		else
 		{
-			commandLineBuilder.Append($" -o \"{outputFolder}\\%(title)s - %(id)s.{DoGetExtenion(videoItem.VideoItem.SelectedStream!.OutputFileExt)}\" {DoQuoteArgument(videoItem.VideoItem.Url)}");
+			commandLineBuilder.Append($" -o \"{outputFolder}{Path.DirectorySeparatorChar}%(title)s - %(id)s.{DoGetExtenion(videoItem.VideoItem.SelectedStream!.OutputFileExt)}\" {DoQuoteArgument(videoItem.VideoItem.Url)}");
 		}
 
 		string commandLine = commandLineBuilder.ToString();

@@ -84,14 +84,14 @@ public static class PreferedFormatHelper
     }
 
     /// <summary>
-    /// Entries use mixed separators (x, ×, thin spaces) and must equal the stream Resolution text
-    /// exactly, so keep each as it stands.
+    /// Entries are written as yt-dlp writes a stream's Resolution ("7680x4320"), which they must
+    /// equal or start.
     /// </summary>
     private static Dictionary<PreferedQuality, string> _qualityResolutionMap = new()
     {
-        { PreferedQuality._8K, "7680\u2009×\u20094320" },
+        { PreferedQuality._8K, "7680x4320" },
         { PreferedQuality._4K, "3840x2160" },
-        { PreferedQuality._2K, "2048×1080" },
+        { PreferedQuality._2K, "2048x1080" },
         { PreferedQuality._1080p, "1920x1080" },
         { PreferedQuality._720p, "1280x720" },
         { PreferedQuality._520p, "960x540" },

@@ -401,7 +401,7 @@ public class SingleDownloadThread : IThread
                     }
 
                     _retryCount = 0;
-                    _state = SingleDownloadThreadState.Done;
+                    _state = result.success ? SingleDownloadThreadState.Done : SingleDownloadThreadState.Stopped;
                     OnDone?.Invoke(this, result.info, result.success, result.success ? DoGetDownloadedFilePath() : null);
                 }
                 else
