@@ -61,7 +61,7 @@ public class CalredexMainForm : Form
     {
         // Only a valid purchased licence reports the device; every other result returns without
         // starting the report thread.
-        if (LicenceData.LicenceResult != LicenceResult.ValidPurchased)
+        if (LicenceData.LicenceResult != LicenceResult.Valid)
         {
             return;
         }
