@@ -79,9 +79,9 @@ public class VideoHandler
 
         var arguments = CommandlineHelper.GetSingleVideoJsonCommandline(link, userName, password,
             options.Proxy ?? string.Empty, browser, licenceResult);
-        var (exitCode, output, errorOutput) = DoRunYtdlp(options.Exe ?? YoutubeSdkConfig.Instance.YoutubeDlPath, arguments);
-        string json = output.Split('\n').FirstOrDefault(line => line.StartsWith("{")) ?? string.Empty;
-        if (exitCode != 0 || string.IsNullOrEmpty(json))
+        var result = DoRunYtdlp(options.Exe ?? YoutubeSdkConfig.Instance.YoutubeDlPath, arguments);
+        string json = result.Output.Split('\n').FirstOrDefault(line => line.StartsWith("{")) ?? string.Empty;
+        if (result.ExitCode != 0 || string.IsNullOrEmpty(json))
         {
             json = ApiHelper.GetLinkFromCache(link);
             if (string.IsNullOrEmpty(json))
@@ -91,7 +91,7 @@ public class VideoHandler
                     ApiHelper.ReportFailedExraction(link);
                 }
 
-                return new Result<VideoItem> { Success = false, Message = DoGetErrorMessage(errorOutput) };
+                return new Result<VideoItem> { Success = false, Message = DoGetErrorMessage(result.ErrorOutput) };
             }
         }
 
@@ -121,14 +121,14 @@ public class VideoHandler
 
         var arguments = CommandlineHelper.GetPlaylistJsonCommandline(url, withPassword ? account!.UserName : string.Empty,
             withPassword ? account!.Password : string.Empty, string.Empty, browser, licenceResult, browserIndex);
-        var (exitCode, output, errorOutput) = DoRunYtdlp(YoutubeSdkConfig.Instance.YoutubeDlPath, arguments);
-        if (exitCode != 0 || string.IsNullOrWhiteSpace(output))
+        var result = DoRunYtdlp(YoutubeSdkConfig.Instance.YoutubeDlPath, arguments);
+        if (result.ExitCode != 0 || string.IsNullOrWhiteSpace(result.Output))
         {
-            _logger.LogError("Failed to get playlist info for {Url}: {Message}", url, DoGetErrorMessage(errorOutput));
+            _logger.LogError("Failed to get playlist info for {Url}: {Message}", url, DoGetErrorMessage(result.ErrorOutput));
             return null;
         }
 
-        var root = JObject.Parse(output);
+        var root = JObject.Parse(result.Output);
         var playlistInfo = new PlaylistInfo
         {
             Title = DoGetString(root, "title"),
@@ -285,13 +285,13 @@ public class VideoHandler
         return (errors.Count > 0 ? string.Join(Environment.NewLine, errors) : errorOutput).Trim();
     }
 
-    private (int exitCode, string output, string errorOutput) DoRunYtdlp(string exe, string arguments)
+    private ProcessRunResult DoRunYtdlp(string exe, string arguments)
     {
         _logger.LogInformation("Running {Exe} {Arguments}", exe, arguments);
         var result = ProcessRunHelper.Run(exe, arguments, process => _process = process);
         _process = null;
         LogHelper.WriteBackendOutput(_appName, "yt-dlp", arguments + Environment.NewLine + result.Output + result.ErrorOutput,
             result.ExitCode == 0 ? "success" : "error");
-        return (result.ExitCode, result.Output, result.ErrorOutput);
+        return result;
     }
 }
