@@ -90,8 +90,15 @@ namespace CalredexServices
             }
             catch (Exception e)
             {
-                response.StatusCode = 500;
                 Console.Error.WriteLine($"{request.HttpMethod} {request.Url}: {e.Message}");
+                try
+                {
+                    response.StatusCode = 500;
+                }
+                catch (InvalidOperationException)
+                {
+                    // the headers have gone out already
+                }
             }
             finally
             {

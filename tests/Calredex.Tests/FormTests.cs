@@ -1,3 +1,4 @@
+using System.Reflection;
 using Calredex.Common.Helpers;
 using Calredex.Common.Models;
 using Calredex.Common.Threads;
@@ -21,7 +22,6 @@ public class FormTests
         {
             var owner = new Form { Text = "Owner" };
             owner.Load += (_, _) => created.TrySetResult(owner);
-            _ = LogForm.GetForm;
             Application.Run(owner);
         }) { IsBackground = true };
         thread.SetApartmentState(ApartmentState.STA);
@@ -137,18 +137,15 @@ public class FormTests
     [Fact]
     public void Log_rows_are_added_from_any_thread_and_the_log_window_shows_again()
     {
+        // as in a program just started, the first row comes from a worker thread
+        typeof(LogForm).GetField("_form", BindingFlags.NonPublic | BindingFlags.Static)!.SetValue(null, null);
         var mainForm = NewMainForm();
         string marker = Guid.NewGuid().ToString();
-        OnUi(() =>
-        {
-            mainForm.AddInfoLog("info " + marker);
-            return 0;
-        });
         var other = new Thread(() => mainForm.AddErrorLog("error " + marker));
         other.Start();
         other.Join();
-
-        Assert.Equal(new[] { ("info", "info " + marker), ("error", "error " + marker) }, LogRows().Where(r => r.message.EndsWith(marker)));
+        var added = Owner.Value.BeginInvoke(() => mainForm.AddInfoLog("info " + marker));
+        Assert.True(added.AsyncWaitHandle.WaitOne(TimeSpan.FromSeconds(10)), "AddInfoLog on the owner's thread did not return");
 
         OnUi(() =>
         {
@@ -156,6 +153,11 @@ public class FormTests
             return 0;
         });
         Assert.True(OnUi(() => LogForm.GetForm.Visible));
+        var afterShow = new Thread(() => mainForm.AddInfoLog("shown " + marker));
+        afterShow.Start();
+        afterShow.Join();
+        Assert.Equal(new[] { ("error", "error " + marker), ("info", "info " + marker), ("info", "shown " + marker) },
+            LogRows().Where(r => r.message.EndsWith(marker)));
         OnUi(() =>
         {
             LogForm.GetForm.Close();

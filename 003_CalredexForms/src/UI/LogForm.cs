@@ -20,18 +20,20 @@ public class LogForm : Form
         LogListView.Columns.Add("Type", 60);
         LogListView.Columns.Add("Message", 480);
         Controls.Add(LogListView);
-        CreateHandle();
     }
 
     public void AddLogItem(DateTime time, string type, string message)
     {
-        if (InvokeRequired)
+        if (IsHandleCreated && InvokeRequired)
         {
             Invoke(new Action(() => AddLogItem(time, type, message)));
             return;
         }
 
-        LogListView.Items.Add(new ListViewItem([time.ToString("yyyy-MM-dd HH:mm:ss"), type, message]));
+        lock (LogListView)
+        {
+            LogListView.Items.Add(new ListViewItem([time.ToString("yyyy-MM-dd HH:mm:ss"), type, message]));
+        }
     }
 
     protected override void OnFormClosing(FormClosingEventArgs e)
