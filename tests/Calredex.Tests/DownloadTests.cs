@@ -1,3 +1,4 @@
+using System.Collections.Concurrent;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
@@ -111,7 +112,12 @@ public class DownloadTests
     {
         var thread = new SingleDownloadThread(NullLogger<SingleDownloadThread>.Instance, new DownloadCommandlineGenerator(), new DownloaderEncodeCommandlineGenerator());
         var done = new TaskCompletionSource<(string info, bool success, string path)>();
-        thread.OnDone += (_, info, success, path) => done.TrySetResult((info, success, path));
+        int doneCount = 0;
+        thread.OnDone += (_, info, success, path) =>
+        {
+            Interlocked.Increment(ref doneCount);
+            done.TrySetResult((info, success, path));
+        };
         thread.Start(NewItem(StandIn.SiteUrl + "/video.mp4"), Wait.LicenceHere, _appName, new DownloadParameters { OutputFolder = _outputFolderPath });
         var result = Wait.For(done, 120);
         Assert.True(result.success, result.info);
@@ -120,13 +126,41 @@ public class DownloadTests
 
         using var stalling = new StallingServer();
         done = new TaskCompletionSource<(string info, bool success, string path)>();
-        thread.Start(NewItem(stalling.Url), Wait.LicenceHere, _appName, new DownloadParameters { OutputFolder = _outputFolderPath });
+        var stopped = NewItem(stalling.Url);
+        stopped.VideoItem.VideoConversionProfile = ConversionProfileManager.Instance.DefaultProfiles.Single(p => p.Identity == "AudioHQ");
+        thread.Start(stopped, Wait.LicenceHere, _appName, new DownloadParameters { OutputFolder = _outputFolderPath });
         Wait.For(stalling.Requested);
         Thread.Sleep(1000);
         thread.Stop();
         result = Wait.For(done, 60);
-        Assert.Equal(("Stopped by user", false), (result.info, result.success));
+        Thread.Sleep(2000);
+        Assert.Equal(("Stopped by user", false, 2), (result.info, result.success, doneCount));
         Assert.Equal(SingleDownloadThreadState.Stopped, thread.State);
+    }
+
+    [Fact]
+    public void DownloadThread_halts_on_a_stopped_item_that_has_a_preset()
+    {
+        using var stalling = new StallingServer();
+        var stopped = NewItem(stalling.Url);
+        stopped.VideoItem.VideoConversionProfile = ConversionProfileManager.Instance.DefaultProfiles.Single(p => p.Identity == "AudioHQ");
+        var next = NewItem(StandIn.SiteUrl + "/video.mp4");
+        var thread = NewDownloadThread();
+        thread.VideoItems = [stopped, next];
+        var done = new ConcurrentQueue<(Guid id, string info)>();
+        int allDoneCount = 0;
+        thread.OnDone += (_, info, _, id) => done.Enqueue((id, info));
+        thread.OnAllDone += _ => Interlocked.Increment(ref allDoneCount);
+        thread.Start(Wait.LicenceHere, _appName, new DownloadParameters { OutputFolder = _outputFolderPath });
+        Wait.For(stalling.Requested);
+        Thread.Sleep(1000);
+        thread.Stop();
+
+        Assert.True(SpinWait.SpinUntil(() => !done.IsEmpty, TimeSpan.FromSeconds(60)));
+        Thread.Sleep(5000);
+        Assert.Equal(new[] { (stopped.Id, "Stopped by user") }, done);
+        Assert.Equal(0, allDoneCount);
+        Assert.Empty(Directory.GetFiles(_outputFolderPath, "video - *"));
     }
 
     /// <summary>

@@ -1,3 +1,7 @@
+using System.Collections.Concurrent;
+using System.Net;
+using System.Net.Sockets;
+using System.Reflection;
 using Calredex.Downloader.Library.Handlers;
 using Calredex.Downloader.Library.Helpers;
 using Calredex.Downloader.Library.Services;
@@ -60,12 +64,43 @@ public class InfoTests
     }
 
     [Fact]
-    public void VideoInfoExtractThread_reports_a_dead_link_to_the_cache_api()
+    public void VideoInfoExtractThread_reports_a_dead_link_once_and_times_out_on_a_hang()
     {
         string url = StandIn.SiteUrl + "/gone-" + Guid.NewGuid() + ".mp4";
-        var exception = Assert.Throws<AggregateException>(() => DoExtract(url));
-        Assert.Contains("404", exception.InnerException!.Message);
+        var (thread, errors) = DoStartLookup(url);
+        Assert.True(SpinWait.SpinUntil(() => !errors.IsEmpty, TimeSpan.FromSeconds(60)));
+        Assert.Contains("404", errors.Single());
         Assert.Contains(StandIn.Posted("/FailedExtractions"), body => body.Contains(url));
+        DoPassTheTimeout(thread);
+        Assert.Single(errors);
+
+        var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        listener.BeginAcceptTcpClient(_ => { }, null);
+        (thread, errors) = DoStartLookup($"http://127.0.0.1:{((IPEndPoint)listener.LocalEndpoint).Port}/hangs.html");
+        Thread.Sleep(1000);
+        DoPassTheTimeout(thread);
+        Assert.Equal("Video info extraction timed out.", errors.First());
+        listener.Stop();
+    }
+
+    private (VideoInfoExtractThread thread, ConcurrentQueue<string> errors) DoStartLookup(string url)
+    {
+        var thread = new VideoInfoExtractThread(NullLogger<VideoInfoExtractThread>.Instance, NewVideoHandler(), NewThumbDownloadHandler());
+        var errors = new ConcurrentQueue<string>();
+        thread.OnError += (_, message) => errors.Enqueue(message);
+        thread.Start(_appName, url, Wait.LicenceHere, 0, 100, string.Empty);
+        return (thread, errors);
+    }
+
+    /// <summary>
+    /// Moves the lookup's start two minutes back, so a running timeout timer fires within half a second.
+    /// </summary>
+    private static void DoPassTheTimeout(VideoInfoExtractThread thread)
+    {
+        typeof(VideoInfoExtractThread).GetField("_extractionStartedAt", BindingFlags.NonPublic | BindingFlags.Instance)!
+            .SetValue(thread, DateTime.Now.AddMinutes(-2));
+        Thread.Sleep(1500);
     }
 
     [Fact]

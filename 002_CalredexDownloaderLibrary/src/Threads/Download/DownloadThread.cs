@@ -351,7 +351,7 @@ public class DownloadThread : IThread
                 // Get duration of the file to have the progress % for encoding
                 DoGetDownloadedFileDuration();
                 // Prepare encoding
-                if (videoItem.VideoItem.VideoConversionProfile != null)
+                if (!_isStoppedByUser && videoItem.VideoItem.VideoConversionProfile != null)
                 {
                     DoEncode(videoItem.VideoItem.VideoConversionProfile);
                     return;

@@ -394,7 +394,7 @@ public class SingleDownloadThread : IThread
                     
                     DoGetDownloadedFileDuration();
                     
-                    if (_videoListItem.VideoItem.VideoConversionProfile != null)
+                    if (!_isStoppedByUser && _videoListItem.VideoItem.VideoConversionProfile != null)
                     {
                         DoEncode(_videoListItem.VideoItem.VideoConversionProfile);
                         return;

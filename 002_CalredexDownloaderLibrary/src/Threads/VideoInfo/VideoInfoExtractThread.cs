@@ -85,6 +85,7 @@ namespace Calredex.Downloader.Library.Threads.VideoInfo
                 if (!extractionResponse.Success || extractionResponse.Value == null)
                 {
                     _logger.LogError("Failed to get video info for {Url} {Message}", _url, extractionResponse.Message);
+                    _timeoutTimer.Stop();
                     OnError?.Invoke(this, extractionResponse.Message);
                     return;
                 }
@@ -92,6 +93,7 @@ namespace Calredex.Downloader.Library.Threads.VideoInfo
                 if (!extractionResponse.Value.AudioStreams.Any() || !extractionResponse.Value.VideoStreams.Any())
                 {
                     _logger.LogError("No streams for {Url}", _url);
+                    _timeoutTimer.Stop();
                     OnError?.Invoke(this, "Found no streams.");
                     return;
                 }
@@ -103,6 +105,7 @@ namespace Calredex.Downloader.Library.Threads.VideoInfo
             catch (Exception ex)
             {
                 _logger.LogError(ex, "Url: {Url}", _url);
+                _timeoutTimer.Stop();
                 OnError?.Invoke(this, ex.Message);
             }
         }
