@@ -1,6 +1,6 @@
 using System.Diagnostics;
-using System.Globalization;
 using Calredex.Common.Account;
+using Calredex.Common.Extensions;
 using Calredex.Common.Helpers;
 using Calredex.Common.Models;
 using Calredex.Downloader.Library.CommandLine;
@@ -271,13 +271,7 @@ public class VideoHandler
         streams.Add(stream);
     }
 
-    private static string DoGetString(JObject jObject, string name)
-    {
-        var token = jObject[name];
-        return token == null || token.Type == JTokenType.Null
-            ? string.Empty
-            : Convert.ToString(((JValue)token).Value, CultureInfo.InvariantCulture) ?? string.Empty;
-    }
+    private static string DoGetString(JObject jObject, string name) => jObject.GetValue<string>(name) ?? string.Empty;
 
     private static string DoGetErrorMessage(string errorOutput)
     {
