@@ -108,6 +108,45 @@ public class DownloadTests
     }
 
     [Fact]
+    public void DownloaderEncodeCommandlineGenerator_crops_scales_and_trims_pc_profiles()
+    {
+        _ = StandIn.SiteUrl;
+        string DoConvert(VideoConversionProfile profile, string name)
+        {
+            profile.TargetDevice = VideoConversionProfile.TargetDevices.Computer;
+            string inputFilePath = Path.Combine(_outputFolderPath, name + ".source");
+            File.Copy(Path.Combine(StandIn.FolderPath, "video.mp4"), inputFilePath);
+            string commandLine = new DownloaderEncodeCommandlineGenerator().GetEncodeCommandline(profile, Wait.LicenceHere, inputFilePath);
+            // The second pass reads the first one's statistics from the working folder, as in the download threads.
+            StandIn.RunTool("ffmpeg", commandLine, Environment.CurrentDirectory);
+            return StandIn.RunTool("ffprobe", "-v error -show_entries stream=codec_name,width,height,sample_rate:format=duration -of compact "
+                + $"\"{Path.ChangeExtension(inputFilePath, profile.FileFormat)}\"", _outputFolderPath).Output;
+        }
+
+        var culture = Thread.CurrentThread.CurrentCulture;
+        Thread.CurrentThread.CurrentCulture = new System.Globalization.CultureInfo("de-DE");
+        string twoPass;
+        try
+        {
+            twoPass = DoConvert(new VideoConversionProfile { FileFormat = "mp4", VideoCodec = "libx264", AudioCodec = "aac", AudioSampleRate = 0,
+                Width = 160, Height = 120, VideoBitrate = 300, TwoPassEncoding = true, CropArea = new System.Drawing.Rectangle(10, 10, 10, 10),
+                InitTimeline = "1", DurationTimeline = "1" }, "twopass");
+        }
+        finally
+        {
+            Thread.CurrentThread.CurrentCulture = culture;
+        }
+
+        Assert.Contains("codec_name=h264|width=160|height=116", twoPass);
+        Assert.Contains("sample_rate=44100", twoPass);
+        Assert.Contains("duration=1.0", twoPass);
+        string ogg = DoConvert(new VideoConversionProfile { FileFormat = "ogg", Width = 160, Height = 120, InitTimeline = "1", DurationTimeline = "1" }, "ogg");
+        Assert.Contains("width=160|height=120", ogg);
+        Assert.Contains("duration=1.0", ogg);
+        Assert.Contains("codec_name=h264", DoConvert(new VideoConversionProfile { FileFormat = "mp4", SameQuality = true, AudioCodec = "aac" }, "same"));
+    }
+
+    [Fact]
     public void SingleDownloadThread_downloads_an_item_and_stops_when_asked()
     {
         var thread = new SingleDownloadThread(NullLogger<SingleDownloadThread>.Instance, new DownloadCommandlineGenerator(), new DownloaderEncodeCommandlineGenerator());
@@ -123,6 +162,7 @@ public class DownloadTests
         Assert.True(result.success, result.info);
         Assert.Equal(_outputFolderPath, Path.GetDirectoryName(result.path));
         Assert.True(File.Exists(result.path));
+        string downloadedFilePath = result.path;
 
         using var stalling = new StallingServer();
         done = new TaskCompletionSource<(string info, bool success, string path)>();
@@ -136,6 +176,40 @@ public class DownloadTests
         Thread.Sleep(2000);
         Assert.Equal(("Stopped by user", false, 2), (result.info, result.success, doneCount));
         Assert.Equal(SingleDownloadThreadState.Stopped, thread.State);
+        // The stopped download's partial file goes with its temp folder.
+        Assert.Equal(new[] { downloadedFilePath }, Directory.GetFileSystemEntries(_outputFolderPath));
+
+        // This ffmpeg has no AMR encoder, so the preset's encode fails.
+        done = new TaskCompletionSource<(string info, bool success, string path)>();
+        var failing = NewItem(StandIn.SiteUrl + "/video.mp4");
+        failing.VideoItem.VideoConversionProfile = ConversionProfileManager.Instance.DefaultProfiles.Single(p => p.Identity == "VideoOption3GP176x144");
+        thread.Start(failing, Wait.LicenceHere, _appName, new DownloadParameters { OutputFolder = _outputFolderPath });
+        result = Wait.For(done, 120);
+        Assert.Equal(("Encode failed. Exit code: 1", false, SingleDownloadThreadState.Error), (result.info, result.success, thread.State));
+    }
+
+    [Fact]
+    public void A_stop_in_the_wait_before_a_retry_ends_the_item()
+    {
+        var dead = NewItem(StandIn.SiteUrl + "/gone-" + Guid.NewGuid() + ".mp4");
+        var single = new SingleDownloadThread(NullLogger<SingleDownloadThread>.Instance, new DownloadCommandlineGenerator(), new DownloaderEncodeCommandlineGenerator());
+        var singleDone = new ConcurrentQueue<string>();
+        single.OnProgress += (_, progress, _) => { if (progress.ProgressInfo.StartsWith("Retrying")) single.Stop(); };
+        single.OnDone += (_, info, _, _) => singleDone.Enqueue(info);
+        single.Start(dead, Wait.LicenceHere, _appName, new DownloadParameters { OutputFolder = _outputFolderPath });
+
+        var queue = NewDownloadThread();
+        queue.VideoItems = [dead, NewItem(StandIn.SiteUrl + "/video.mp4")];
+        var queueDone = new ConcurrentQueue<string>();
+        queue.OnProgress += (_, progress, _, _) => { if (progress.ProgressInfo.StartsWith("Retrying")) queue.Stop(); };
+        queue.OnDone += (_, info, _, _) => queueDone.Enqueue(info);
+        queue.Start(Wait.LicenceHere, _appName, new DownloadParameters { OutputFolder = _outputFolderPath });
+
+        Thread.Sleep(8000);
+        Assert.Equal(new[] { "Stopped by user" }, singleDone);
+        Assert.Equal(SingleDownloadThreadState.Stopped, single.State);
+        Assert.Equal(new[] { "Download failed", "Stopped by user" }, queueDone);
+        Assert.Empty(Directory.GetFiles(_outputFolderPath));
     }
 
     [Fact]
@@ -160,7 +234,7 @@ public class DownloadTests
         Thread.Sleep(5000);
         Assert.Equal(new[] { (stopped.Id, "Stopped by user") }, done);
         Assert.Equal(0, allDoneCount);
-        Assert.Empty(Directory.GetFiles(_outputFolderPath, "video - *"));
+        Assert.Empty(Directory.GetFileSystemEntries(_outputFolderPath));
     }
 
     /// <summary>

@@ -21,7 +21,7 @@ public static class TagWriteHelper
         var arguments = CommandlineHelper.GetWriteTagsCommandLine(
             tempFileName, filePath, title, artist, album);
 
-        Process process = new()
+        using Process process = new()
         {
             StartInfo =
             {

@@ -1,3 +1,4 @@
+using System.Globalization;
 using Calredex.Downloader.Library.Conversion;
 
 namespace Calredex.Downloader.Library.CommandLine.Providers
@@ -19,22 +20,13 @@ namespace Calredex.Downloader.Library.CommandLine.Providers
             return profile.VideoCodec;
         }
 
-        /// <summary>
-        /// A start time in InitTimeline drops every video option, so the stream uses the encoder
-        /// defaults.
-        /// </summary>
         private static string GetVideoSettings(VideoConversionProfile profile)
         {
-            if (!string.IsNullOrEmpty(profile.InitTimeline))
-            {
-                return string.Empty;
-            }
-
             if (profile.SameQuality)
             {
                 // Leading spaces in these fragments matter, because the templates paste them with
                 // no separator of their own.
-                return " -sameq";
+                return " -q:v 1";
             }
 
             if (profile.VideoCodec != "noVideo")
@@ -58,8 +50,10 @@ namespace Calredex.Downloader.Library.CommandLine.Providers
             if (!profile.IgnoreAspectRatio)
             {
                 // Same even-dimension scaling as the 3GP provider; e.g. a 1080x1920 portrait
-                // source at Height 640 comes out 360x640.
-                return string.Format(" -vf scale=\"'if(gt(iw,ih),{0})+ifnot(gt(iw,ih),trunc(oh*a/2)*2)':'if(gt(iw,ih),trunc(ow/a/2)*2)+ifnot(gt(iw,ih),{1})'\"", profile.Width, profile.Height);
+                // source at Height 640 comes out 360x640. A crop goes first in the same chain, as a
+                // second -vf would replace this one.
+                var crop = GetCropSettings(profile, string.Empty);
+                return string.Format("{2}scale=\"'if(gt(iw,ih),{0})+ifnot(gt(iw,ih),trunc(oh*a/2)*2)':'if(gt(iw,ih),trunc(ow/a/2)*2)+ifnot(gt(iw,ih),{1})'\"", profile.Width, profile.Height, crop == string.Empty ? " -vf " : crop + ",");
             }
 
             return string.Format(" -s {0}x{1}", profile.Width, profile.Height);
@@ -136,7 +130,7 @@ namespace Calredex.Downloader.Library.CommandLine.Providers
         {
             if (asamplerate <= 1000)
             {
-                return string.Format(" -ar  {0}k", asamplerate == 0 ? 44.1 : asamplerate);
+                return string.Format(CultureInfo.InvariantCulture, " -ar  {0}k", asamplerate == 0 ? 44.1 : asamplerate);
             }
             return string.Format(" -ar {0}", asamplerate == 0 ? 44100 : asamplerate);
         }
@@ -183,9 +177,9 @@ namespace Calredex.Downloader.Library.CommandLine.Providers
             }
         }
 
-        private static string GetCropSettings(VideoConversionProfile profile)
+        private static string GetCropSettings(VideoConversionProfile profile, string video)
         {
-            if (!profile.CropArea.HasValue)
+            if (!profile.CropArea.HasValue || video.Contains(" -vf crop="))
             {
                 return string.Empty;
             }
@@ -278,12 +272,12 @@ namespace Calredex.Downloader.Library.CommandLine.Providers
                 return new[] 
                 {
                     profile.FileFormat == "ogg"
-                        ? "[THREADS] -vsync 1 -y [HWACCEL] -i \"{0}\" [VIDEO] [AUDIO] [FORMAT] [VOL] [CROP] [DEINTERLACE] [MOTIONESTIMATION] [LOGO] \"{1}\""
+                        ? "[THREADS] -vsync 1 -y [SS] [TT] [HWACCEL] -i \"{0}\" [VIDEO] [AUDIO] [FORMAT] [VOL] [CROP] [DEINTERLACE] [MOTIONESTIMATION] [LOGO] \"{1}\""
                             .Replace("[THREADS]", GetThreadsSettings(profile))
                             .Replace("[VIDEO]", GetVideoSize(profile))
                             .Replace("[AUDIO]", string.Empty)
                             .Replace("[FORMAT]", "-f ogg")
-                            .Replace("[CROP]", GetCropSettings(profile))
+                            .Replace("[CROP]", GetCropSettings(profile, GetVideoSize(profile)))
                             .Replace("[DEINTERLACE]", GetDeinterlaceSettings(profile))
                             .Replace("[MOTIONESTIMATION]", GetMotionEstimationSettings(profile))
                             .Replace("[LOGO]", GetLogoSettings(profile))
@@ -296,7 +290,7 @@ namespace Calredex.Downloader.Library.CommandLine.Providers
                             .Replace("[VIDEO]", GetVideoSettings(profile))
                             .Replace("[AUDIO]", GetAudioSettings(profile))
                             .Replace("[FORMAT]", GetFormat(profile.FileFormat))
-                            .Replace("[CROP]", GetCropSettings(profile))
+                            .Replace("[CROP]", GetCropSettings(profile, GetVideoSettings(profile)))
                             .Replace("[DEINTERLACE]", GetDeinterlaceSettings(profile))
                             .Replace("[MOTIONESTIMATION]", GetMotionEstimationSettings(profile))
                             .Replace("[LOGO]", GetLogoSettings(profile))
@@ -312,7 +306,7 @@ namespace Calredex.Downloader.Library.CommandLine.Providers
             var video = GetVideoSettings(profile);
             var audio = GetAudioSettings(profile);
             var format = GetFormat(profile.FileFormat);
-            var crop = GetCropSettings(profile);
+            var crop = GetCropSettings(profile, video);
             var deinterlace = GetDeinterlaceSettings(profile);
             var memcp = GetMotionEstimationSettings(profile);
             var logo = GetLogoSettings(profile);
@@ -323,7 +317,7 @@ namespace Calredex.Downloader.Library.CommandLine.Providers
             {
                 // The first pass writes no audio, because it only gathers video statistics for the
                 // second pass.
-                line1 = "[THREADS] -vsync 1 -y [HWACCEL] -i \"{0}\" [VIDEO] -an [FORMAT] [DEINTERLACE] [MOTIONESTIMATION] [LOGO] -pass 1 \"{1}\""
+                line1 = "[THREADS] -vsync 1 -y [SS] [TT] [HWACCEL] -i \"{0}\" [VIDEO] -an [FORMAT] [CROP] [DEINTERLACE] [MOTIONESTIMATION] [LOGO] -pass 1 \"{1}\""
                     .Replace("[THREADS]", threads)
                     .Replace("[VIDEO]", video)
                     .Replace("[AUDIO]", audio)
@@ -337,7 +331,7 @@ namespace Calredex.Downloader.Library.CommandLine.Providers
                     .Replace("[SS]", string.IsNullOrEmpty(profile.InitTimeline) ? string.Empty : "-ss " + profile.InitTimeline)
                     .Replace("[TT]", string.IsNullOrEmpty(profile.DurationTimeline) ? string.Empty : "-t " + profile.DurationTimeline);
 
-                line2 = "[THREADS] -vsync 1 -y [HWACCEL] -i \"{0}\" [VIDEO] [AUDIO] [FORMAT] [VOL] [CROP] [DEINTERLACE] [MOTIONESTIMATION] [LOGO] -pass 2 \"{1}\""
+                line2 = "[THREADS] -vsync 1 -y [SS] [TT] [HWACCEL] -i \"{0}\" [VIDEO] [AUDIO] [FORMAT] [VOL] [CROP] [DEINTERLACE] [MOTIONESTIMATION] [LOGO] -pass 2 \"{1}\""
                     .Replace("[THREADS]", threads)
                     .Replace("[VIDEO]", video)
                     .Replace("[AUDIO]", audio)
@@ -353,7 +347,7 @@ namespace Calredex.Downloader.Library.CommandLine.Providers
             }
             else
             {
-                line1 = "[THREADS] -vsync 1 -y [HWACCEL] -i \"{0}\" [VIDEO] -an [FORMAT] [DEINTERLACE] [MOTIONESTIMATION] [LOGO] -pass 1 \"{1}\""
+                line1 = "[THREADS] -vsync 1 -y [SS] [TT] [HWACCEL] -i \"{0}\" [VIDEO] -an [FORMAT] [CROP] [DEINTERLACE] [MOTIONESTIMATION] [LOGO] -pass 1 \"{1}\""
                     .Replace("[THREADS]", threads)
                     .Replace("[VIDEO]", video)
                     .Replace("[AUDIO]", string.Empty)
@@ -367,7 +361,7 @@ namespace Calredex.Downloader.Library.CommandLine.Providers
                     .Replace("[SS]", string.IsNullOrEmpty(profile.InitTimeline) ? string.Empty : "-ss " + profile.InitTimeline)
                     .Replace("[TT]", string.IsNullOrEmpty(profile.DurationTimeline) ? string.Empty : "-t " + profile.DurationTimeline);
 
-                line2 = "[THREADS] -vsync 1 -y [HWACCEL] -i \"{0}\" [VIDEO] [AUDIO] [FORMAT] [VOL] [CROP] [DEINTERLACE] [MOTIONESTIMATION] [LOGO] -pass 2 \"{1}\""
+                line2 = "[THREADS] -vsync 1 -y [SS] [TT] [HWACCEL] -i \"{0}\" [VIDEO] [AUDIO] [FORMAT] [VOL] [CROP] [DEINTERLACE] [MOTIONESTIMATION] [LOGO] -pass 2 \"{1}\""
                     .Replace("[THREADS]", threads)
                     .Replace("[VIDEO]", video)
                     .Replace("[AUDIO]", string.Empty)

@@ -16,7 +16,7 @@ namespace Calredex.Downloader.Library.CommandLine.Providers
         /// </summary>
         private static string[] GetConversionString(VideoConversionProfile profile)
         {
-            var tempdir = Path.GetTempFileName();
+            var tempdir = Path.GetTempPath();
             return new[]
                     {
                         "-i \"{0}\" -vf [VIDEO]palettegen -y \"{1}_pal.png\""

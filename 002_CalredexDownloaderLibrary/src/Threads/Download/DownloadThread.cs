@@ -114,15 +114,23 @@ public class DownloadThread : IThread
     }
 
     /// <summary>
-    /// Acts only while a process is running; Kill(true) also ends its child processes. Setting the
-    /// flags before the kill lets the Exited handler see the stop.
+    /// Kill(true) also ends the running process's children. Setting the flags before the kill lets
+    /// the Exited handler see the stop; with no running process, as in the wait before a retry or
+    /// before a new process starts, the flags alone stop the item when that step comes.
     /// </summary>
     public void Stop()
     {
         if (_process == null) return;
-        if (_process.HasExited) return;
         _isStoppedByUser = true;
         _isDone = true;
+        try
+        {
+            if (_process.HasExited) return;
+        }
+        catch (InvalidOperationException)
+        {
+            return;
+        }
         _process.Kill(true);
     }
 
@@ -217,6 +225,8 @@ public class DownloadThread : IThread
         _previousProgress = string.Empty;
         _updateCounter = 0;
         _processType = ProcessType.Download;
+        _output.Clear();
+        _errorOutput.Clear();
         var item = VideoItems[_index];
         try
         {
@@ -224,6 +234,7 @@ public class DownloadThread : IThread
                 DoGetCurrentItemIndex());
 
             _logger.LogInformation("Getting info for {Url}", item.VideoItem.Url);
+            _process?.Dispose();
             _process = new Process
             {
                 StartInfo =
@@ -249,6 +260,7 @@ public class DownloadThread : IThread
             _process.Exited += Process_Exited;
             _process.StartInfo.Arguments = _commandLineResult.CommandLine;
             _process.Start();
+            if (_isStoppedByUser) _process.Kill(true);
             _process.BeginOutputReadLine();
             _process.BeginErrorReadLine();
         }
@@ -256,6 +268,8 @@ public class DownloadThread : IThread
         {
             _logger.LogError(e, "Download exception for: {Url}", item.VideoItem.Url);
             OnError?.Invoke(this, e.Message, DoGetCurrentItemIndex());
+            _retryCount = 0;
+            DoProcessNextVideo();
         }
     }
 
@@ -327,6 +341,7 @@ public class DownloadThread : IThread
     private void Process_Exited(object? sender, EventArgs e)
     {
         if (sender is not Process proc) return;
+        proc.WaitForExit();
 
         // Remove the handler to avoid memory leaks
         proc.OutputDataReceived -= Process_OutputDataReceived;
@@ -346,8 +361,9 @@ public class DownloadThread : IThread
         {
             if (!DoHandleExitResult(proc))
             {
-                // Move the temp file to its output folder, it was created in the temp folder to avoid invalid filename characters
-                DoMoveTempFileToOutput();
+                // Move the temp file to its output folder, it was created in the temp folder to avoid invalid filename characters; a stopped download's partial file goes with the temp folder
+                if (proc.ExitCode == 0) DoMoveTempFileToOutput();
+                else DoDeleteTempFilesAndFolders();
                 // Get duration of the file to have the progress % for encoding
                 DoGetDownloadedFileDuration();
                 // Prepare encoding
@@ -431,6 +447,7 @@ public class DownloadThread : IThread
         // The download log is cleared so the encode log written on exit contains only the ffmpeg
         // run.
         _output.Clear();
+        _errorOutput.Clear();
 
         try
         {
@@ -438,6 +455,7 @@ public class DownloadThread : IThread
                 DoGetCurrentItemIndex());
 
             _logger.LogInformation("Encoding {FilePath}", _downloadedFilePath);
+            _process?.Dispose();
             _process = new Process
             {
                 StartInfo =
@@ -457,6 +475,7 @@ public class DownloadThread : IThread
             _process.Exited += Process_Exited;
             _process.StartInfo.Arguments = commandLine;
             _process.Start();
+            if (_isStoppedByUser) _process.Kill(true);
             _process.BeginOutputReadLine();
             _process.BeginErrorReadLine();
         }
@@ -464,6 +483,8 @@ public class DownloadThread : IThread
         {
             _logger.LogError(e, "Encoding failed for: {File}", _downloadedFilePath);
             OnError?.Invoke(this, e.Message, DoGetCurrentItemIndex());
+            _retryCount = 0;
+            DoProcessNextVideo();
         }
     }
 
@@ -508,8 +529,6 @@ public class DownloadThread : IThread
         catch (Exception e)
         {
             _logger.LogError(e, "Failed to get filename output for: {Url}", VideoItems[_index].VideoItem.Url);
-            // Rethrown after logging, so the failure propagates out of Process_Exited.
-            throw;
         }
     }
 
@@ -523,6 +542,11 @@ public class DownloadThread : IThread
         // The wait grows linearly: 1 s before the first retry, up to 5 s before the fifth, which
         // is 15 s of waiting in all. It blocks the thread that raised Exited.
         Thread.Sleep(1000 * _retryCount);
+        if (_isStoppedByUser)
+        {
+            OnDone?.Invoke(this, "Stopped by user", false, DoGetCurrentItemIndex());
+            return;
+        }
         DoDownload();
     }
 

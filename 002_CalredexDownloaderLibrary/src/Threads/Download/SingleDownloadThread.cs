@@ -93,7 +93,9 @@ public class SingleDownloadThread : IThread
     
     /// <summary>
     /// Kills the whole process tree. The flag is set before the kill so that the Exited handler
-    /// reports a stop and not a failed download that should be retried.
+    /// reports a stop and not a failed download that should be retried. With no running process, as
+    /// in the wait before a retry or before a new process starts, the flag alone stops the item when
+    /// that step comes.
     /// </summary>
     public void Stop()
     {
@@ -102,12 +104,21 @@ public class SingleDownloadThread : IThread
             return;
         }
 
-        if (!_process.HasExited)
+        _isStoppedByUser = true;
+        try
         {
-            _isStoppedByUser = true;
-            _state = SingleDownloadThreadState.Stopped;
-            _process.Kill(true);
+            if (_process.HasExited)
+            {
+                return;
+            }
         }
+        catch (InvalidOperationException)
+        {
+            return;
+        }
+
+        _state = SingleDownloadThreadState.Stopped;
+        _process.Kill(true);
     }
     
     public void SetState(SingleDownloadThreadState state)
@@ -236,6 +247,7 @@ public class SingleDownloadThread : IThread
             
             _logger.LogInformation("Getting info for {Url}", _videoListItem.VideoItem.Url);
     
+            _process?.Dispose();
             _process = new Process
             {
                 StartInfo =
@@ -266,6 +278,10 @@ public class SingleDownloadThread : IThread
             // The handlers are attached before Start so that no early output lines or exit are
             // missed.
             _process.Start();
+            if (_isStoppedByUser)
+            {
+                _process.Kill(true);
+            }
 
             _process.BeginOutputReadLine();
             _process.BeginErrorReadLine();
@@ -359,6 +375,7 @@ public class SingleDownloadThread : IThread
         var process = sender as Process;
         if (process != null)
         {
+            process.WaitForExit();
             process.OutputDataReceived -= Process_OutputDataReceived;
             process.ErrorDataReceived -= Process_ErrorDataReceived;
             process.Exited -= Process_Exited;
@@ -389,8 +406,16 @@ public class SingleDownloadThread : IThread
                 if (!result.retry)
                 {
                     // The move comes before probing and encoding, so both of them work on the file
-                    // in the output folder.
-                    DoMoveTempFileToOutput();
+                    // in the output folder. A stopped download's partial file goes with the temp
+                    // folder.
+                    if (result.success)
+                    {
+                        DoMoveTempFileToOutput();
+                    }
+                    else
+                    {
+                        DoDeleteTempFilesAndFolders();
+                    }
                     
                     DoGetDownloadedFileDuration();
                     
@@ -424,13 +449,12 @@ public class SingleDownloadThread : IThread
             }
             else if(_processType == ProcessType.Encode)
             {
-                // An encode failure is only logged here. It is still reported to OnDone as a
-                // success, with whatever file path exists.
-                DoHandleExitResult(process);
+                // An encode failure or stop is reported to OnDone as such, with the downloaded file's
+                // path.
+                var result = DoHandleExitResult(process);
                 
                 _retryCount = 0;
-                _state = SingleDownloadThreadState.Done;
-                OnDone?.Invoke(this, "Downloaded with success", true, DoGetDownloadedFilePath());
+                OnDone?.Invoke(this, result.info, result.success, DoGetDownloadedFilePath());
             }
         }
     }
@@ -508,6 +532,7 @@ public class SingleDownloadThread : IThread
             
             _logger.LogInformation("Encoding {Path}", _downloadedFilePath);
     
+            _process?.Dispose();
             _process = new Process
             {
                 StartInfo =
@@ -533,6 +558,10 @@ public class SingleDownloadThread : IThread
 
             _process.StartInfo.Arguments = commandlineResult;
             _process.Start();
+            if (_isStoppedByUser)
+            {
+                _process.Kill(true);
+            }
 
             _process.BeginOutputReadLine();
             _process.BeginErrorReadLine();
@@ -584,7 +613,6 @@ public class SingleDownloadThread : IThread
         catch (Exception ex)
         {
             _logger.LogError(ex, "Failed to get filename output for: {Url}", _videoListItem.VideoItem.Url);
-            throw;
         }
     }
 
@@ -603,6 +631,13 @@ public class SingleDownloadThread : IThread
                                  }, 0);
 
         Thread.Sleep(1000 * _retryCount);
+        if (_isStoppedByUser)
+        {
+            _state = SingleDownloadThreadState.Stopped;
+            OnDone?.Invoke(this, "Stopped by user", false, null);
+            return;
+        }
+
         DoDownload();
     }
 

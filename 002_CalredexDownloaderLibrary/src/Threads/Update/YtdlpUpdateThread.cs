@@ -95,6 +95,7 @@ namespace Calredex.Downloader.Library.Threads.Update
                         File.Delete(tempFileName);
                     }
                     OnDone?.Invoke(this, $"Downloaded the update.");
+                    return;
                 }
                 OnDone?.Invoke(this, $"Update check successful.");
             }
