@@ -49,6 +49,18 @@ public class JobTests
         Assert.Equal("1280x720", result[0].VideoItem.VideoStreams[0].Resolution);
         Assert.Equal(new byte[] { 1, 2, 3 }, File.ReadAllBytes(result[0].VideoItem.ThumbFilePath));
         Assert.Empty(File.ReadAllBytes(result[1].VideoItem.ThumbFilePath));
+
+        var exportError = new TaskCompletionSource<string>();
+        var failingExport = new ExportItemsThread();
+        failingExport.OnError += (_, message) => exportError.TrySetResult(message);
+        failingExport.Start(items, Path.Combine(folderPath, "missing", "items.dat"));
+        Assert.Contains("missing", Wait.For(exportError));
+        var importError = new TaskCompletionSource<string>();
+        var failingImport = new ImportItemsThread();
+        failingImport.OnDone += (_, _) => importError.TrySetResult("done");
+        failingImport.OnError += (_, message) => importError.TrySetResult(message);
+        failingImport.Start(thumbFilePath);
+        Assert.NotEqual("done", Wait.For(importError));
     }
 
     [Fact]

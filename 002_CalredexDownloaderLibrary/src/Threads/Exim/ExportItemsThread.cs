@@ -14,6 +14,8 @@ namespace Calredex.Downloader.Library.Threads.Exim
         private string _outputFileName = string.Empty;
         public delegate void OnDoneDelegate(object sender, string exportedFilePath);
         public event OnDoneDelegate? OnDone;
+        public delegate void OnErrorDelegate(object sender, string errorMessage);
+        public event OnErrorDelegate? OnError;
         private bool _stoppedByUser = false;
 
         public ExportItemsThread()
@@ -54,8 +56,16 @@ namespace Calredex.Downloader.Library.Threads.Exim
                 }
             }
 
-            var bytes = StringCompressor.CompressString(JsonConvert.SerializeObject(_videoListItems));
-            File.WriteAllBytes(_outputFileName, bytes);
+            try
+            {
+                var bytes = StringCompressor.CompressString(JsonConvert.SerializeObject(_videoListItems));
+                File.WriteAllBytes(_outputFileName, bytes);
+            }
+            catch (Exception e)
+            {
+                OnError?.Invoke(this, e.Message);
+                return;
+            }
             OnDone?.Invoke(this, _outputFileName);
         }
         public void Stop()

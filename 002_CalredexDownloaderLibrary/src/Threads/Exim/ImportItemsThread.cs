@@ -14,6 +14,8 @@ namespace Calredex.Downloader.Library.Threads.Exim
 
         public delegate void OnDoneDelegate(object sender, List<VideoListItem> videoListItems);
         public event OnDoneDelegate? OnDone;
+        public delegate void OnErrorDelegate(object sender, string errorMessage);
+        public event OnErrorDelegate? OnError;
         private bool _stoppedByUser = false;
 
         public ImportItemsThread()
@@ -52,22 +54,22 @@ namespace Calredex.Downloader.Library.Threads.Exim
                         var thumbFilePath = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString()) + ".jpg";
                         File.WriteAllBytes(thumbFilePath, v.ImageData);
                         v.VideoItem.ThumbFilePath = thumbFilePath;
-                        items.Add(new VideoListItem
-                        {
-                            VideoItem = v.VideoItem,
-                            Id = v.Id
-                        });
                     }
                     catch
                     {
                     }
+                    items.Add(new VideoListItem
+                    {
+                        VideoItem = v.VideoItem,
+                        Id = v.Id
+                    });
                 }
                 OnDone?.Invoke(this, items);
                 return;
             }
-            catch
+            catch (Exception e)
             {
-                OnDone?.Invoke(this, []);
+                OnError?.Invoke(this, e.Message);
                 return;
             }
         }
