@@ -94,12 +94,12 @@ public class InfoTests
     }
 
     /// <summary>
-    /// Moves the lookup's start two minutes back, so a running timeout timer fires within half a second.
+    /// Moves the lookup's start twenty minutes back, so a running timeout timer fires within half a second.
     /// </summary>
-    private static void DoPassTheTimeout(VideoInfoExtractThread thread)
+    private static void DoPassTheTimeout(object thread)
     {
-        typeof(VideoInfoExtractThread).GetField("_extractionStartedAt", BindingFlags.NonPublic | BindingFlags.Instance)!
-            .SetValue(thread, DateTime.Now.AddMinutes(-2));
+        thread.GetType().GetField("_extractionStartedAt", BindingFlags.NonPublic | BindingFlags.Instance)!
+            .SetValue(thread, DateTime.Now.AddMinutes(-20));
         Thread.Sleep(1500);
     }
 
@@ -150,7 +150,7 @@ public class InfoTests
     {
         var helper = new StreamLanguageHelper();
         Assert.Equal("German", helper.LanguageDictionary["de"]);
-        Assert.Equal("Greek", helper.LanguageDictionary["el"]);
+        Assert.Equal("Greek, Modern (1453-)", helper.LanguageDictionary["el"]);
         Assert.Equal(helper.Languages.Length, helper.LanguageNames.Length);
     }
 
@@ -177,6 +177,43 @@ public class InfoTests
         var urlsOnly = Wait.For(done);
         Assert.Equal(Enumerable.Range(1, 4).Select(i => StandIn.SiteUrl + $"/video{i}.mp4"), urlsOnly.VideoInfos.Select(v => v.Url));
         Assert.All(urlsOnly.VideoInfos, v => Assert.Equal(string.Empty, v.Title));
+    }
+
+    [Fact]
+    public void PlaylistInfoExtractThread_stops_the_lookup_on_a_timeout_and_gives_no_result()
+    {
+        var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        var accepted = new ConcurrentQueue<TcpClient>();
+        var closed = new TaskCompletionSource<bool>();
+        new Thread(() =>
+        {
+            var client = listener.AcceptTcpClient();
+            accepted.Enqueue(client);
+            try
+            {
+                while (client.GetStream().Read(new byte[1024], 0, 1024) > 0) { }
+            }
+            catch (IOException) { }
+            closed.TrySetResult(true);
+            try { accepted.Enqueue(listener.AcceptTcpClient()); } catch (SocketException) { }
+        }) { IsBackground = true }.Start();
+        string hangUrl = $"http://127.0.0.1:{((IPEndPoint)listener.LocalEndpoint).Port}/hang";
+        File.WriteAllText(Path.Combine(StandIn.FolderPath, "hangs.html"),
+            $"<html><head><title>Hangs</title></head><body><video src=\"{hangUrl}1.mp4\"></video><video src=\"{hangUrl}2.mp4\"></video></body></html>");
+        var thread = new PlaylistInfoExtractThread(NullLogger<PlaylistInfoExtractThread>.Instance, NewVideoHandler(), NewThumbDownloadHandler());
+        var events = new ConcurrentQueue<string>();
+        thread.OnInfoExtracted += (_, _) => events.Enqueue("result");
+        thread.OnError += (_, message) => events.Enqueue(message);
+        thread.Start(_appName, StandIn.SiteUrl + "/hangs.html", Wait.LicenceHere, 0, 100, string.Empty, false);
+        Assert.True(SpinWait.SpinUntil(() => !accepted.IsEmpty, TimeSpan.FromSeconds(60)));
+
+        DoPassTheTimeout(thread);
+        Assert.True(closed.Task.Wait(TimeSpan.FromSeconds(5)), "the lookup was not stopped");
+        Thread.Sleep(3000);
+        Assert.Equal(new[] { "Video info extraction timed out." }, events);
+        Assert.Single(accepted);
+        listener.Stop();
     }
 
     [Fact]

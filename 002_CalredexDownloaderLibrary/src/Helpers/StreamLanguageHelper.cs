@@ -70,14 +70,13 @@ public class StreamLanguageHelper
     public string[] LanguageNames => DoGetLanguageNames();
 
     /// <summary>
-    /// Split(',')[1] keeps only the text between the first and second comma, so a name with an
-    /// inner comma is cut: "Greek, Modern (1453-)" gives "Greek" and "Sotho, Southern" gives
-    /// "Sotho".
+    /// The name is all the text after the first comma, so a name with an inner comma stays whole:
+    /// "Greek, Modern (1453-)" gives "Greek, Modern (1453-)".
     /// </summary>
     string[] DoGetLanguageNames()
     {
         // Built again on every read of LanguageNames; order follows the table.
-        return _languages.Select(lang => lang.Split(',')[1].Trim())
+        return _languages.Select(lang => lang.Split(new[] { ',' }, 2)[1].Trim())
             .ToArray();
     }
 
@@ -87,9 +86,9 @@ public class StreamLanguageHelper
     public StreamLanguageHelper()
     {
         // ToDictionary throws on a duplicate key, so each code in the table must appear only once.
-        // Names are cut at the first inner comma just as in LanguageNames.
+        // Names keep their inner commas just as in LanguageNames.
         _languageDictionary = _languages.ToDictionary(
             lang => lang.Split(',')[0].Trim(),
-            lang => lang.Split(',')[1].Trim());
+            lang => lang.Split(new[] { ',' }, 2)[1].Trim());
     }
 }

@@ -50,6 +50,7 @@ namespace Calredex.Downloader.Library.Threads.VideoInfo
             _browserIndex = browserIndex;
             _thumbnailWidth = thumbnailWidth;
             _proxy = proxy;
+            _stoppedByUser = false;
 
             AccountManager accountManager = new(appName);
             accountManager.LoadAccounts();
@@ -64,7 +65,6 @@ namespace Calredex.Downloader.Library.Threads.VideoInfo
         {
             try
             {
-                _stoppedByUser = false;
                 _logger.LogInformation("Treat as single video: {Value}", _treatAsSingleVideo);
 
                 PlaylistResult playlistResult = _treatAsSingleVideo

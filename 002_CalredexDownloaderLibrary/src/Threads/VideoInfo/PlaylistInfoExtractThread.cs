@@ -55,7 +55,7 @@ namespace Calredex.Downloader.Library.Threads.VideoInfo
             if ((DateTime.Now - _extractionStartedAt).TotalSeconds > InfoExtractThreadTimeOut)
             {
                 _logger.LogWarning("Video info extraction timed out for {Url}", _url);
-                _timeoutTimer.Stop();
+                Stop();
                 OnError?.Invoke(this, "Video info extraction timed out.");
                 return;
             }
@@ -87,7 +87,6 @@ namespace Calredex.Downloader.Library.Threads.VideoInfo
         {            
             try
             {
-                _stoppedByUser = false;
                 _logger.LogInformation("Getting info for {Url}", _url);
 
                 PlaylistInfo? playlistInfo = _videoHandler.GetPlaylistInfo(_url, string.Empty, _licenceResult, _browserIndex);
@@ -177,6 +176,11 @@ namespace Calredex.Downloader.Library.Threads.VideoInfo
                     }
                 }
                 _timeoutTimer.Stop();
+                // A timeout has reported its error and stopped the loop, so no result follows it.
+                if ((DateTime.Now - _extractionStartedAt).TotalSeconds > InfoExtractThreadTimeOut)
+                {
+                    return;
+                }
                 OnInfoExtracted?.Invoke(this, playlistResult);
             }
             catch (Exception ex)
