@@ -203,6 +203,14 @@ public class JobTests
             item.VideoItem.DownloadVideo = true;
             item.VideoItem.SelectedSubtitleStreamIndex = 0;
             Assert.DoesNotContain("--embed-subs", generator.GetDownloadCommandline(appName, item, Wait.LicenceHere, 0, outputFolderPath, false, true, false, string.Empty).CommandLine);
+
+            // Format id "0" gives no -f, so the remux option stays whole and yt-dlp takes its default format.
+            item.VideoItem.Url = StandIn.SiteUrl + "/video.mp4";
+            item.VideoItem.VideoStreams = [new Stream { FormatId = "0", OutputFileExt = "mp4" }];
+            result = generator.GetDownloadCommandline(appName, item, Wait.LicenceHere, 0, outputFolderPath, false, true, false, string.Empty);
+            Assert.DoesNotContain(" -f ", result.CommandLine);
+            StandIn.RunTool("yt-dlp", result.CommandLine, outputFolderPath);
+            Assert.Single(Directory.GetFiles(result.TempFolderPath, "video - *.mp4"));
         }
         finally
         {

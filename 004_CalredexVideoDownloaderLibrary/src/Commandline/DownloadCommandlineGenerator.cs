@@ -44,7 +44,7 @@ public class DownloadCommandlineGenerator : IDownloadCommandlineGenerator
             }
         }
 
-        // Format id "0" means no explicit format, so -f is left without an id.
+        // Format id "0" means no explicit format, so no -f is given.
         if (formatId == "0")
         {
 			formatId = string.Empty;
@@ -130,8 +130,9 @@ public class DownloadCommandlineGenerator : IDownloadCommandlineGenerator
 
 		var formatId = DoGetFormatId(videoItem);
 
-        // A sort expression ("-S …") goes in as is instead of after -f.
-        if (formatId.StartsWith("-S"))
+        // A sort expression ("-S …") goes in as is instead of after -f, and so does a remux option
+        // with no format id before it.
+        if (formatId.StartsWith("-S") || formatId.Length == 0 || formatId.StartsWith(" "))
         {
             commandLineBuilder.Append($" {formatId}");
         }
@@ -216,13 +217,13 @@ public class DownloadCommandlineGenerator : IDownloadCommandlineGenerator
 	}
 
     /// <summary>
-    /// Reuses the download command and inserts --print filename before "-N", so it relies on "-N"
-    /// appearing only in " -N 4"; it also creates a temp folder.
+    /// Reuses the download command and inserts --print filename before its " -N 4 -v -c -w"
+    /// options; it also creates a temp folder.
     /// </summary>
     public string GetFileNameCommandline(string appName, VideoListItem videoItem, LicenceResult licenceResult, int browserIndex, string outputFolder, bool createSubfolders, bool embedCoverArt, bool skipSponsor, string proxy)
     {
         return GetDownloadCommandline(appName, videoItem, licenceResult, browserIndex, outputFolder, createSubfolders, embedCoverArt, skipSponsor, proxy)
             .CommandLine
-            .Replace("-N", "--print filename -N");
+            .Replace(" -N 4 -v -c -w", " --print filename -N 4 -v -c -w");
     }
 }
