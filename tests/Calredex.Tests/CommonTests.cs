@@ -36,11 +36,17 @@ public class CommonTests
         string appDataFolderPath = DirectoryHelper.AppDataFolder(appName);
         try
         {
+            Directory.CreateDirectory(Path.Combine(appDataFolderPath, "logs"));
+            File.WriteAllText(Path.Combine(appDataFolderPath, "logs", "log20261214.txt"), "log line");
+            // No backend output yet, so there is no backends folder.
+            using (var zip = ZipFile.OpenRead(LogHelper.CompressLogFolders(appName)))
+            {
+                Assert.Equal("log20261214.txt", Path.GetFileName(Assert.Single(zip.Entries).FullName));
+            }
+
             LogHelper.WriteBackendOutput(appName, "yt-dlp", "backend output", "success");
             string backendFilePath = Assert.Single(Directory.GetFiles(Path.Combine(appDataFolderPath, "backends")));
             Assert.Equal("backend output", File.ReadAllText(backendFilePath));
-            Directory.CreateDirectory(Path.Combine(appDataFolderPath, "logs"));
-            File.WriteAllText(Path.Combine(appDataFolderPath, "logs", "log20261214.txt"), "log line");
 
             string zipFilePath = LogHelper.CompressLogFolders(appName);
             using (var zip = ZipFile.OpenRead(zipFilePath))

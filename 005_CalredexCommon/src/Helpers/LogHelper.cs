@@ -39,7 +39,7 @@ public static class LogHelper
     private static string DoCompressFolder(string folderPath)
     {
         // path of temp file
-        string tempFilePath = Path.GetTempFileName() + ".zip";
+        string tempFilePath = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString()) + ".zip";
         
         // Create the zip file
         using (FileStream zipToOpen = File.Open(tempFilePath, FileMode.Create))
@@ -65,9 +65,9 @@ public static class LogHelper
         
         DirectoryInfo tempFolder = Directory.CreateTempSubdirectory(null);
         
-        // copy all files that did not exceed 50 
-        string[] files1 = Directory.GetFiles(backendFolderPath, "*.txt");
-        string[] files2 = Directory.GetFiles(logFolderPath, "*.txt");
+        // copy all files that did not exceed 50; a missing folder gives no files
+        string[] files1 = Directory.Exists(backendFolderPath) ? Directory.GetFiles(backendFolderPath, "*.txt") : [];
+        string[] files2 = Directory.Exists(logFolderPath) ? Directory.GetFiles(logFolderPath, "*.txt") : [];
         
         const int maxFileCount = 50;
         int copiedCount = 0;
@@ -129,8 +129,10 @@ public static class LogHelper
             }
         }
         
-        // finally compress temp folder
-        return DoCompressFolder(tempFolder.FullName);
+        // finally compress temp folder, then delete it
+        string zipFilePath = DoCompressFolder(tempFolder.FullName);
+        tempFolder.Delete(true);
+        return zipFilePath;
     }
     
     // delete log older than maxLogAgeInDays
@@ -144,18 +146,13 @@ public static class LogHelper
         const string logFolderName = "logs";
         string logFolderPath = Path.Combine(DirectoryHelper.AppDataFolder(appName), logFolderName);
 
-        if (!Directory.Exists(backendFolderPath))
-        {
-            return [];
-        }
-        
-        if (!Directory.Exists(logFolderPath))
+        if (!Directory.Exists(backendFolderPath) && !Directory.Exists(logFolderPath))
         {
             return [];
         }
 
-        string[] files1 = Directory.GetFiles(backendFolderPath, "*.txt");
-        string[] files2 = Directory.GetFiles(logFolderPath, "*.txt");
+        string[] files1 = Directory.Exists(backendFolderPath) ? Directory.GetFiles(backendFolderPath, "*.txt") : [];
+        string[] files2 = Directory.Exists(logFolderPath) ? Directory.GetFiles(logFolderPath, "*.txt") : [];
         
         DateTime dayAgo = DateTime.Now.AddDays(maxLogAgeInDays*-1);
         List<string> toBeDeleted = [];
@@ -198,6 +195,7 @@ public static class LogHelper
                 if (File.Exists(deletedFile))
                 {
                     File.Delete(deletedFile);
+                    ret.Add(deletedFile);
                 }
             }
             catch (Exception)

@@ -45,12 +45,12 @@ namespace Calredex.Common.Threads
                 request.Email = _userName;
                 request.ProductSlug = _programSlug;
 
-                HttpClient httpClient = new HttpClient();
+                using HttpClient httpClient = new HttpClient();
                 httpClient.BaseAddress = new Uri(ConstantHelper.DeviceIdReportUrl);
                 StringContent jsonContent = new StringContent(
                     JsonSerializer.Serialize(request), Encoding.UTF8, "application/json");
 
-                var response = httpClient.PostAsync(string.Empty, jsonContent).Result;
+                using var response = httpClient.PostAsync(string.Empty, jsonContent).Result;
                 if (response.IsSuccessStatusCode)
                 {
                     OnDone?.Invoke(this);
