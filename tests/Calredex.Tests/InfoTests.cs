@@ -209,7 +209,7 @@ public class InfoTests
         Assert.True(SpinWait.SpinUntil(() => !accepted.IsEmpty, TimeSpan.FromSeconds(60)));
 
         DoPassTheTimeout(thread);
-        Assert.True(closed.Task.Wait(TimeSpan.FromSeconds(5)), "the lookup was not stopped");
+        Wait.For(closed, 5);
         Thread.Sleep(3000);
         Assert.Equal(new[] { "Video info extraction timed out." }, events);
         Assert.Single(accepted);
