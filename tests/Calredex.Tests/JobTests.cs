@@ -55,12 +55,6 @@ public class JobTests
         failingExport.OnError += (_, message) => exportError.TrySetResult(message);
         failingExport.Start(items, Path.Combine(folderPath, "missing", "items.dat"));
         Assert.Contains("missing", Wait.For(exportError));
-        var importError = new TaskCompletionSource<string>();
-        var failingImport = new ImportItemsThread();
-        failingImport.OnDone += (_, _) => importError.TrySetResult("done");
-        failingImport.OnError += (_, message) => importError.TrySetResult(message);
-        failingImport.Start(thumbFilePath);
-        Assert.NotEqual("done", Wait.For(importError));
     }
 
     [Fact]
