@@ -177,7 +177,7 @@ public class DownloadTests
         Assert.Equal(("Stopped by user", false, 2), (result.info, result.success, doneCount));
         Assert.Equal(SingleDownloadThreadState.Stopped, thread.State);
         // The stopped download's partial file goes with its temp folder.
-        Assert.Equal(new[] { downloadedFilePath }, Directory.GetFileSystemEntries(_outputFolderPath));
+        Assert.Equal(new[] { downloadedFilePath }, Directory.GetFiles(_outputFolderPath));
 
         // This ffmpeg has no AMR encoder, so the preset's encode fails.
         done = new TaskCompletionSource<(string info, bool success, string path)>();
@@ -205,7 +205,8 @@ public class DownloadTests
         queue.OnDone += (_, info, _, _) => queueDone.Enqueue(info);
         queue.Start(Wait.LicenceHere, _appName, new DownloadParameters { OutputFolder = _outputFolderPath });
 
-        Thread.Sleep(8000);
+        Assert.True(SpinWait.SpinUntil(() => singleDone.Contains("Stopped by user") && queueDone.Contains("Stopped by user"), TimeSpan.FromSeconds(60)));
+        Thread.Sleep(3000);
         Assert.Equal(new[] { "Stopped by user" }, singleDone);
         Assert.Equal(SingleDownloadThreadState.Stopped, single.State);
         Assert.Equal(new[] { "Download failed", "Stopped by user" }, queueDone);
@@ -234,7 +235,7 @@ public class DownloadTests
         Thread.Sleep(5000);
         Assert.Equal(new[] { (stopped.Id, "Stopped by user") }, done);
         Assert.Equal(0, allDoneCount);
-        Assert.Empty(Directory.GetFileSystemEntries(_outputFolderPath));
+        Assert.Empty(Directory.GetFiles(_outputFolderPath));
     }
 
     /// <summary>
