@@ -50,9 +50,14 @@ namespace Calredex.Downloader.Library.Threads.VideoInfo
             _timeoutTimer.Elapsed += TimeoutTimer_Elapsed;
         }
 
+        private bool DoIsTimedOut()
+        {
+            return (DateTime.Now - _extractionStartedAt).TotalSeconds > InfoExtractThreadTimeOut;
+        }
+
         private void TimeoutTimer_Elapsed(object? sender, System.Timers.ElapsedEventArgs e)
         {
-            if ((DateTime.Now - _extractionStartedAt).TotalSeconds > InfoExtractThreadTimeOut)
+            if (DoIsTimedOut())
             {
                 _logger.LogWarning("Video info extraction timed out for {Url}", _url);
                 Stop();
@@ -177,7 +182,7 @@ namespace Calredex.Downloader.Library.Threads.VideoInfo
                 }
                 _timeoutTimer.Stop();
                 // A timeout has reported its error and stopped the loop, so no result follows it.
-                if ((DateTime.Now - _extractionStartedAt).TotalSeconds > InfoExtractThreadTimeOut)
+                if (DoIsTimedOut())
                 {
                     return;
                 }
