@@ -7,12 +7,12 @@ namespace Calredex.Common.Helpers
         /// <summary>
         /// Get all links from a given html string
         /// </summary>
-        public static List<string> GetLinks(string hmtl)
+        public static List<string> GetLinks(string html)
         {
             try
             {
                 HtmlDocument doc = new HtmlDocument();
-                doc.LoadHtml(hmtl);
+                doc.LoadHtml(html);
                 HtmlNodeCollection nodes = doc.DocumentNode.SelectNodes("//a[@href]");
                 if (nodes == null)
                 {

@@ -66,28 +66,28 @@ public static class LogHelper
         DirectoryInfo tempFolder = Directory.CreateTempSubdirectory(null);
         
         // copy all files that did not exceed 50; a missing folder gives no files
-        string[] files1 = Directory.Exists(backendFolderPath) ? Directory.GetFiles(backendFolderPath, "*.txt") : [];
-        string[] files2 = Directory.Exists(logFolderPath) ? Directory.GetFiles(logFolderPath, "*.txt") : [];
+        string[] backendFiles = Directory.Exists(backendFolderPath) ? Directory.GetFiles(backendFolderPath, "*.txt") : [];
+        string[] logFiles = Directory.Exists(logFolderPath) ? Directory.GetFiles(logFolderPath, "*.txt") : [];
         
         const int maxFileCount = 50;
         int copiedCount = 0;
         DateTime dayAgo = DateTime.Now.AddDays(-1);
-        for (int i = 0; i < files1.Length; i++)
+        for (int i = 0; i < backendFiles.Length; i++)
         {
             if (copiedCount >= maxFileCount)
             {
                 break;
             }
 
-            var file1 = files1[i];
+            var backendFile = backendFiles[i];
             
             try
             {
-                var creationTime = File.GetCreationTime(file1);
+                var creationTime = File.GetCreationTime(backendFile);
                 if (creationTime > dayAgo)
                 {
-                    var destFilePath = Path.Combine(tempFolder.FullName, Path.GetFileName(file1));
-                    File.Copy(file1, destFilePath, true);
+                    var destFilePath = Path.Combine(tempFolder.FullName, Path.GetFileName(backendFile));
+                    File.Copy(backendFile, destFilePath, true);
                     copiedCount++;
                 }
             }
@@ -99,7 +99,7 @@ public static class LogHelper
         
         // logs
         copiedCount = 0;
-        foreach (var file2 in files2)
+        foreach (var logFile in logFiles)
         {
             if (copiedCount >= maxFileCount)
             {
@@ -108,18 +108,18 @@ public static class LogHelper
             
             try
             {
-                var creationTime = File.GetCreationTime(file2);
+                var creationTime = File.GetCreationTime(logFile);
                 if (creationTime > dayAgo)
                 {
                     // if file size exceeds 10MB, skip
-                    FileInfo fi = new FileInfo(file2);
+                    FileInfo fi = new FileInfo(logFile);
                     if (fi.Length > 10*1024*1024)
                     {
                         continue;
                     }
                     
-                    var destFilePath = Path.Combine(tempFolder.FullName, Path.GetFileName(file2));
-                    File.Copy(file2, destFilePath, true);
+                    var destFilePath = Path.Combine(tempFolder.FullName, Path.GetFileName(logFile));
+                    File.Copy(logFile, destFilePath, true);
                     copiedCount++;
                 }
             }
@@ -151,19 +151,19 @@ public static class LogHelper
             return [];
         }
 
-        string[] files1 = Directory.Exists(backendFolderPath) ? Directory.GetFiles(backendFolderPath, "*.txt") : [];
-        string[] files2 = Directory.Exists(logFolderPath) ? Directory.GetFiles(logFolderPath, "*.txt") : [];
+        string[] backendFiles = Directory.Exists(backendFolderPath) ? Directory.GetFiles(backendFolderPath, "*.txt") : [];
+        string[] logFiles = Directory.Exists(logFolderPath) ? Directory.GetFiles(logFolderPath, "*.txt") : [];
         
-        DateTime dayAgo = DateTime.Now.AddDays(maxLogAgeInDays*-1);
+        DateTime cutoffDate = DateTime.Now.AddDays(maxLogAgeInDays*-1);
         List<string> toBeDeleted = [];
-        foreach (var file1 in files1)
+        foreach (var backendFile in backendFiles)
         {
             try
             {
-                var creationTime = File.GetCreationTime(file1);
-                if (creationTime < dayAgo)
+                var creationTime = File.GetCreationTime(backendFile);
+                if (creationTime < cutoffDate)
                 {
-                    toBeDeleted.Add(file1);
+                    toBeDeleted.Add(backendFile);
                 }
             }
             catch (Exception)
@@ -172,14 +172,14 @@ public static class LogHelper
             }
         }
         
-        foreach (var file2 in files2)
+        foreach (var logFile in logFiles)
         {
             try
             {
-                var creationTime = File.GetCreationTime(file2);
-                if (creationTime < dayAgo)
+                var creationTime = File.GetCreationTime(logFile);
+                if (creationTime < cutoffDate)
                 {
-                    toBeDeleted.Add(file2);
+                    toBeDeleted.Add(logFile);
                 }
             }
             catch (Exception)

@@ -28,11 +28,11 @@ namespace Calredex.Common.Threads
             _userName = userName;
             _programSlug = programSlug;
 
-            Thread myThread = new Thread(DoSendException);
+            Thread myThread = new Thread(DoSendDeviceIdReport);
             myThread.Start();
         }
 
-        private void DoSendException()
+        private void DoSendDeviceIdReport()
         {
             try
             {
