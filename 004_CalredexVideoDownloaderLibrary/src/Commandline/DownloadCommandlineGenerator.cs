@@ -31,14 +31,14 @@ public class DownloadCommandlineGenerator : IDownloadCommandlineGenerator
             }
             else
             {
-                var seperateAudioStream = videoItem.VideoItem.AudioStreams.FirstOrDefault(q => q.FormatId == videoItem.VideoItem.SelectedStream.SeperateAudioFormatId);
-                if (seperateAudioStream == null)
+                var separateAudioStream = videoItem.VideoItem.AudioStreams.FirstOrDefault(q => q.FormatId == videoItem.VideoItem.SelectedStream.SeperateAudioFormatId);
+                if (separateAudioStream == null)
                 {
 					formatId = videoItem.VideoItem.SelectedStream.FormatId + "+ba";
 				}
                 else
                 {
-					formatId = videoItem.VideoItem.SelectedStream.FormatId + "+" + seperateAudioStream.FormatId;
+					formatId = videoItem.VideoItem.SelectedStream.FormatId + "+" + separateAudioStream.FormatId;
 				}
 
             }
@@ -83,7 +83,7 @@ public class DownloadCommandlineGenerator : IDownloadCommandlineGenerator
 		return " --embed-subs --sub-lang " + videoListItem.VideoItem.SelectedSubtitleStream.LanguageCode;
 	}
 
-	private string DoGetExtenion(string streamExtension)
+	private string DoGetExtension(string streamExtension)
 	{
 		return "%(ext)s";
 	}
@@ -202,16 +202,14 @@ public class DownloadCommandlineGenerator : IDownloadCommandlineGenerator
 		if (videoItem.VideoItem.PlaylistIndex.HasValue)
 		{
 			// Playlist items get a two-digit index prefix, e.g. 3 becomes "03".
-			commandLineBuilder.Append($" -o \"{outputFolder}{Path.DirectorySeparatorChar}{videoItem.VideoItem.PlaylistIndex.Value.ToString("D2")} - %(title)s - %(id)s.{DoGetExtenion(videoItem.VideoItem.SelectedStream!.OutputFileExt)}\" {DoQuoteArgument(videoItem.VideoItem.Url)}");
+			commandLineBuilder.Append($" -o \"{outputFolder}{Path.DirectorySeparatorChar}{videoItem.VideoItem.PlaylistIndex.Value.ToString("D2")} - %(title)s - %(id)s.{DoGetExtension(videoItem.VideoItem.SelectedStream!.OutputFileExt)}\" {DoQuoteArgument(videoItem.VideoItem.Url)}");
 		}
 		else
 		{
-			commandLineBuilder.Append($" -o \"{outputFolder}{Path.DirectorySeparatorChar}%(title)s - %(id)s.{DoGetExtenion(videoItem.VideoItem.SelectedStream!.OutputFileExt)}\" {DoQuoteArgument(videoItem.VideoItem.Url)}");
+			commandLineBuilder.Append($" -o \"{outputFolder}{Path.DirectorySeparatorChar}%(title)s - %(id)s.{DoGetExtension(videoItem.VideoItem.SelectedStream!.OutputFileExt)}\" {DoQuoteArgument(videoItem.VideoItem.Url)}");
 		}
 
-		string commandLine = commandLineBuilder.ToString();
-
-        result.CommandLine = commandLine;
+        result.CommandLine = commandLineBuilder.ToString();
 
 		return result;
 	}
