@@ -12,10 +12,6 @@ public enum ProgressFormAction
     None = -1,
     ExportItems = 0,
     ImportItems = 1,
-    /// <summary>
-    /// The update-check error handler only acts when called off the UI thread; a call on the
-    /// owner's thread does nothing, so the owner stays disabled.
-    /// </summary>
     BatchVideoInfo = 2,
     PlaylistInfo = 3,
     VideoInfo = 4,
@@ -125,6 +121,10 @@ public class CalredexMainForm : Form
         LogForm.GetForm.Show();
     }
 
+    /// <summary>
+    /// Acts only when called off the UI thread; a call on the owner's thread does nothing, so the
+    /// owner stays disabled.
+    /// </summary>
     private void UpdateCheckThread_OnError(object sender, string args)
     {
         if (_owner.InvokeRequired)
