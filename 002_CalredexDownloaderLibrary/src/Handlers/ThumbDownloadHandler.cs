@@ -28,7 +28,7 @@ public class ThumbDownloadHandler
             using var httpClient = new HttpClient();
 
             httpClient.BaseAddress = new Uri(thumbnailLink);
-            httpClient.DefaultRequestHeaders.UserAgent.ParseAdd("Mozilla/5.0 (Windows NT 10.0; Win64; x64; rv:135.0) Gecko/20100101 Firefox/135.0");
+            httpClient.DefaultRequestHeaders.UserAgent.ParseAdd(ConstantHelper.UserAgent);
 
             // Blocks on the async call; an empty relative URI requests the base address itself.
             byte[] imageBytes = httpClient.GetByteArrayAsync(string.Empty).Result;

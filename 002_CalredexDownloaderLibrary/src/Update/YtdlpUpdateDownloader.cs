@@ -1,4 +1,5 @@
 using Calredex.Common.Extensions;
+using Calredex.Common.Helpers;
 using Microsoft.Extensions.Logging;
 
 namespace Calredex.Downloader.Library.Update
@@ -20,7 +21,7 @@ namespace Calredex.Downloader.Library.Update
 
                 // Set a browser user agent
                 client.BaseAddress = new Uri(url);
-                client.DefaultRequestHeaders.UserAgent.ParseAdd("Mozilla/5.0 (Windows NT 10.0; Win64; x64; rv:135.0) Gecko/20100101 Firefox/135.0");
+                client.DefaultRequestHeaders.UserAgent.ParseAdd(ConstantHelper.UserAgent);
 
 
                 using var file = new FileStream(localFilePath, FileMode.Create, FileAccess.Write, FileShare.None);

@@ -1,3 +1,4 @@
+using Calredex.Common.Helpers;
 using Microsoft.Extensions.Logging;
 using Newtonsoft.Json;
 
@@ -27,7 +28,7 @@ namespace Calredex.Downloader.Library.Update
 
                 // Set a browser user agent
                 client.BaseAddress = new Uri(YtdlpReleasesPage);
-                client.DefaultRequestHeaders.UserAgent.ParseAdd("Mozilla/5.0 (Windows NT 10.0; Win64; x64; rv:135.0) Gecko/20100101 Firefox/135.0");
+                client.DefaultRequestHeaders.UserAgent.ParseAdd(ConstantHelper.UserAgent);
                 string response = client.GetStringAsync(string.Empty).Result;    
                 return JsonConvert.DeserializeObject<YtdlpUpdateResponse>(response);
             }
