@@ -9,12 +9,12 @@ namespace Calredex.Downloader.Library.CommandLine
 {
     public class DownloaderEncodeCommandlineGenerator : IDownloaderEncodeCommandlineGenerator
     {
-        public string GetEncodeCommandline(VideoConversionProfile videoConversionProfile, LicenceResult licenceResult, string intputFilePath)
+        public string GetEncodeCommandline(VideoConversionProfile videoConversionProfile, LicenceResult licenceResult, string inputFilePath)
         {
             string[] rawTransCodes = DoGetRawCommandLine(videoConversionProfile);
             // The output keeps the input folder and base name and takes FileFormat as the
             // extension; an existing file gets an index added.
-            var outfilePath = Path.Combine(Path.GetDirectoryName(intputFilePath), Path.GetFileNameWithoutExtension(intputFilePath)) + "." + videoConversionProfile.FileFormat;
+            var outfilePath = Path.Combine(Path.GetDirectoryName(inputFilePath), Path.GetFileNameWithoutExtension(inputFilePath)) + "." + videoConversionProfile.FileFormat;
             if (File.Exists(outfilePath))
             {
                 outfilePath = OutputFilePathHelper.AddIndexToFileName(outfilePath);
@@ -23,9 +23,9 @@ namespace Calredex.Downloader.Library.CommandLine
             // template, as for Original, makes this return an empty string.
             for (int index = 0; index < rawTransCodes.Length - 1; index++)
             {
-                ProcessRunHelper.Run(YoutubeSdkConfig.Instance.FFmpeg, string.Format(rawTransCodes[index], intputFilePath, outfilePath));
+                ProcessRunHelper.Run(YoutubeSdkConfig.Instance.FFmpeg, string.Format(rawTransCodes[index], inputFilePath, outfilePath));
             }
-            return string.Format(rawTransCodes[rawTransCodes.Length - 1], intputFilePath, outfilePath);
+            return string.Format(rawTransCodes[rawTransCodes.Length - 1], inputFilePath, outfilePath);
         }
 
         private static string[] DoGetRawCommandLine(VideoConversionProfile videoConversionProfile)

@@ -9,5 +9,5 @@ public interface IDownloaderEncodeCommandlineGenerator
 	/// Builds the re-encoding command line for the file at the given input path, using the profile
 	/// and licence check.
 	/// </summary>
-	string GetEncodeCommandline(VideoConversionProfile videoConversionProfile, LicenceResult licenceResult, string intputFilePath);
+	string GetEncodeCommandline(VideoConversionProfile videoConversionProfile, LicenceResult licenceResult, string inputFilePath);
 }

@@ -157,7 +157,7 @@ public class VideoHandler
     private VideoItem DoCreateVideoItem(JObject root, string link, string? audioLanguage, string? artist, string? album)
     {
         string title = DoGetString(root, "title");
-        string uploader = (string?)TagExtractHelper.FallbackArtist(root) ?? string.Empty;
+        string uploader = TagExtractHelper.FallbackArtist(root) ?? string.Empty;
         var videoItem = new VideoItem
         {
             Url = link,

@@ -9,7 +9,7 @@ static class FormatIdHelper
     /// Yt-dlp does not detect formatid correctly. This method does that 
     /// manually.
     /// </summary>
-    public static string GetBestVideoFormatId2(string extension, VideoItem videoItem)
+    public static string GetBestVideoFormatId(string extension, VideoItem videoItem)
     {
         // Get only streams with the same extension and order them by bitrate.
         var filteredStreams = videoItem.VideoStreams

@@ -10,7 +10,7 @@ public static class TagExtractHelper
     /// </summary>
     static bool DoGetIndex(
         string str,
-        string seperator,
+        string separator,
         int index,
         out string output)
     {
@@ -18,7 +18,7 @@ public static class TagExtractHelper
 
         // IndexOf runs before the empty check, so a null str throws here instead of returning
         // false.
-        if (str.IndexOf(seperator) == -1)
+        if (str.IndexOf(separator) == -1)
         {
             return false;
         }
@@ -28,7 +28,7 @@ public static class TagExtractHelper
             return false;
         }
 
-        string[] parts = str.Split(seperator);
+        string[] parts = str.Split(separator);
 
         // "A - B" has two parts, so index 2 (album) fails and lets the next separator be tried.
         if (parts.Length <= index)
@@ -73,9 +73,9 @@ public static class TagExtractHelper
         }
 
         // "-" is tried before ":"; the first separator that yields the requested part wins.
-        string[] seperator = { "-", ":" };
+        string[] separators = { "-", ":" };
 
-        foreach (var separator in seperator)
+        foreach (var separator in separators)
         {
             if (DoGetIndex(str, separator, index, out string result))
             {

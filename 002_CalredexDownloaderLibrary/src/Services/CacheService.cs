@@ -23,7 +23,7 @@ public static class CacheService
         
         try
         {
-            using (var db = new LiteDatabase(Path.Combine(dbFilePath)))
+            using (var db = new LiteDatabase(dbFilePath))
             {
                 var col = db.GetCollection<SingleVideoInfo>("SingleVideoInfo");
         
@@ -34,8 +34,8 @@ public static class CacheService
                         
                     // An entry created at 10:00 counts as expired after 11:00 local time. It is
                     // deleted when it is read, so expired entries are removed lazily.
-                    var createdAt = results.CreatedAt.AddHours(1);
-                    if (DateTime.Now > createdAt)
+                    var expiresAt = results.CreatedAt.AddHours(1);
+                    if (DateTime.Now > expiresAt)
                     {
                         col.Delete(results.Id);
                         return null;

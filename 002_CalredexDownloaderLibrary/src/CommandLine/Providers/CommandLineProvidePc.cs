@@ -209,11 +209,11 @@ namespace Calredex.Downloader.Library.CommandLine.Providers
         /// Offsets use 5 pixels from the top or left edges; null or an unknown position falls back
         /// to bottom right.
         /// </summary>
-        private static string ComposeWatermarkPos(ItemPosition? watermartPosition)
+        private static string ComposeWatermarkPos(ItemPosition? watermarkPosition)
         {
-            if (watermartPosition != null)
+            if (watermarkPosition != null)
             {
-                switch (watermartPosition.GetValueOrDefault())
+                switch (watermarkPosition.GetValueOrDefault())
                 {
                     case ItemPosition.TopLeft:
                         return "5:5";
@@ -308,7 +308,7 @@ namespace Calredex.Downloader.Library.CommandLine.Providers
             var format = GetFormat(profile.FileFormat);
             var crop = GetCropSettings(profile, video);
             var deinterlace = GetDeinterlaceSettings(profile);
-            var memcp = GetMotionEstimationSettings(profile);
+            var motionEstimation = GetMotionEstimationSettings(profile);
             var logo = GetLogoSettings(profile);
             var volume = VolumeOption(profile);
             string line1;
@@ -324,7 +324,7 @@ namespace Calredex.Downloader.Library.CommandLine.Providers
                     .Replace("[FORMAT]", format)
                     .Replace("[CROP]", crop)
                     .Replace("[DEINTERLACE]", deinterlace)
-                    .Replace("[MOTIONESTIMATION]", memcp)
+                    .Replace("[MOTIONESTIMATION]", motionEstimation)
                     .Replace("[LOGO]", logo)
                     .Replace("[VOL]", volume)
                     .Replace("[HWACCEL]", "-hwaccel auto")
@@ -338,7 +338,7 @@ namespace Calredex.Downloader.Library.CommandLine.Providers
                     .Replace("[FORMAT]", format)
                     .Replace("[CROP]", crop)
                     .Replace("[DEINTERLACE]", deinterlace)
-                    .Replace("[MOTIONESTIMATION]", memcp)
+                    .Replace("[MOTIONESTIMATION]", motionEstimation)
                     .Replace("[LOGO]", logo)
                     .Replace("[VOL]", volume)
                     .Replace("[HWACCEL]", "-hwaccel auto")
@@ -354,7 +354,7 @@ namespace Calredex.Downloader.Library.CommandLine.Providers
                     .Replace("[FORMAT]", "-f ogg")
                     .Replace("[CROP]", crop)
                     .Replace("[DEINTERLACE]", deinterlace)
-                    .Replace("[MOTIONESTIMATION]", memcp)
+                    .Replace("[MOTIONESTIMATION]", motionEstimation)
                     .Replace("[LOGO]", logo)
                     .Replace("[VOL]", volume)
                     .Replace("[HWACCEL]", "-hwaccel auto")
@@ -368,7 +368,7 @@ namespace Calredex.Downloader.Library.CommandLine.Providers
                     .Replace("[FORMAT]", "-f ogg")
                     .Replace("[CROP]", crop)
                     .Replace("[DEINTERLACE]", deinterlace)
-                    .Replace("[MOTIONESTIMATION]", memcp)
+                    .Replace("[MOTIONESTIMATION]", motionEstimation)
                     .Replace("[LOGO]", logo)
                     .Replace("[VOL]", volume)
                     .Replace("[HWACCEL]", "-hwaccel auto")

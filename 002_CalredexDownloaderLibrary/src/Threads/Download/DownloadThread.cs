@@ -51,7 +51,7 @@ public class DownloadThread : IThread
     private readonly ILogger<DownloadThread> _logger;
     private readonly IDownloadCommandlineGenerator _downloadCommandlineGenerator;
     private readonly IDownloaderEncodeCommandlineGenerator _downloaderEncodeCommandlineGenerator;
-    private DownloadParameters _downloadParmeters = new();
+    private DownloadParameters _downloadParameters = new();
 
     #endregion
 
@@ -90,7 +90,7 @@ public class DownloadThread : IThread
     {
         _licenceResult = licenceResult;
         _programName = programName;
-        _downloadParmeters = downloadParameters;
+        _downloadParameters = downloadParameters;
 
         // The retry count is per item and is reset whenever an item is finished or given up.
         _retryCount = 0;
@@ -168,10 +168,10 @@ public class DownloadThread : IThread
     private string DoGetFileNameCommandLine(VideoListItem videoItem)
     {
         return _downloadCommandlineGenerator.GetFileNameCommandline(_programName, videoItem, _licenceResult
-            , _downloadParmeters.BrowserIndex
-            , _downloadParmeters.OutputFolder, _downloadParmeters.CreateSubfolders
-            , _downloadParmeters.EmbedCoverArt, _downloadParmeters.SkipSponsor
-            , _downloadParmeters.Proxy);
+            , _downloadParameters.BrowserIndex
+            , _downloadParameters.OutputFolder, _downloadParameters.CreateSubfolders
+            , _downloadParameters.EmbedCoverArt, _downloadParameters.SkipSponsor
+            , _downloadParameters.Proxy);
     }
 
     private string DoGetEncodeCommandLine(VideoConversionProfile videoConversionProfile)
@@ -181,10 +181,9 @@ public class DownloadThread : IThread
     }
 
     /// <summary>
-    /// Returns the Id of the current item, not its index, and requires _index to be within
-    /// VideoItems.
+    /// Returns the Id of the current item and requires _index to be within VideoItems.
     /// </summary>
-    private Guid DoGetCurrentItemIndex()
+    private Guid DoGetCurrentItemId()
     {
         return VideoItems[_index].Id;
     }
@@ -192,10 +191,10 @@ public class DownloadThread : IThread
     private void DoGetCommandLine(VideoListItem videoItem)
     {
         _commandLineResult = _downloadCommandlineGenerator.GetDownloadCommandline(_programName, videoItem,
-            _licenceResult, _downloadParmeters.BrowserIndex,
-            _downloadParmeters.OutputFolder, _downloadParmeters.CreateSubfolders,
-            _downloadParmeters.EmbedCoverArt, _downloadParmeters.SkipSponsor,
-            _downloadParmeters.Proxy);
+            _licenceResult, _downloadParameters.BrowserIndex,
+            _downloadParameters.OutputFolder, _downloadParameters.CreateSubfolders,
+            _downloadParameters.EmbedCoverArt, _downloadParameters.SkipSponsor,
+            _downloadParameters.Proxy);
     }
 
     /// <summary>
@@ -231,7 +230,7 @@ public class DownloadThread : IThread
         try
         {
             OnProgress?.Invoke(this, new YtdlpOutputParsed { ProgressInfo = "Starting to download" }, 0,
-                DoGetCurrentItemIndex());
+                DoGetCurrentItemId());
 
             _logger.LogInformation("Getting info for {Url}", item.VideoItem.Url);
             _process?.Dispose();
@@ -267,7 +266,7 @@ public class DownloadThread : IThread
         catch (Exception e)
         {
             _logger.LogError(e, "Download exception for: {Url}", item.VideoItem.Url);
-            OnError?.Invoke(this, e.Message, DoGetCurrentItemIndex());
+            OnError?.Invoke(this, e.Message, DoGetCurrentItemId());
             _retryCount = 0;
             DoProcessNextVideo();
         }
@@ -288,7 +287,7 @@ public class DownloadThread : IThread
             if (!_isStoppedByUser && !string.IsNullOrEmpty(info.ProgressInfo) && _previousProgress != info.ProgressInfo
                 && _updateCounter % 5 == 0 && !info.ProgressInfo.Contains("Unknown") || info.ForceUpdate)
             {
-                OnProgress?.Invoke(this, info, 0, DoGetCurrentItemIndex());
+                OnProgress?.Invoke(this, info, 0, DoGetCurrentItemId());
                 _previousProgress = info.ProgressInfo;
             }
 
@@ -309,7 +308,7 @@ public class DownloadThread : IThread
             if (!_isStoppedByUser && !string.IsNullOrEmpty(info.ProgressInfo) && _previousProgress != info.ProgressInfo
                 && _updateCounter % 5 == 0 && !info.ProgressInfo.Contains("Unknown") || info.ForceUpdate)
             {
-                OnProgress?.Invoke(this, info, 0, DoGetCurrentItemIndex());
+                OnProgress?.Invoke(this, info, 0, DoGetCurrentItemId());
                 _previousProgress = info.ProgressInfo;
             }
 
@@ -322,7 +321,7 @@ public class DownloadThread : IThread
             if (!_isStoppedByUser && !string.IsNullOrEmpty(info.ProgressInfo) && _previousProgress != info.ProgressInfo
                 && _updateCounter % 5 == 0 && !info.ProgressInfo.Contains("Unknown") || info.ForceUpdate)
             {
-                OnProgress?.Invoke(this, info, 0, DoGetCurrentItemIndex());
+                OnProgress?.Invoke(this, info, 0, DoGetCurrentItemId());
                 _previousProgress = info.ProgressInfo;
             }
 
@@ -352,7 +351,7 @@ public class DownloadThread : IThread
         if (string.IsNullOrEmpty(_downloadedFilePath) || !File.Exists(_downloadedFilePath))
         {
             OnProgress?.Invoke(this, new YtdlpOutputParsed { ProgressInfo = "Getting output file name..." }, 0,
-                DoGetCurrentItemIndex());
+                DoGetCurrentItemId());
             DoExtractOutputFileName();
         }
 
@@ -452,7 +451,7 @@ public class DownloadThread : IThread
         try
         {
             OnProgress?.Invoke(this, new YtdlpOutputParsed { ProgressInfo = "Starting to encode" }, 0,
-                DoGetCurrentItemIndex());
+                DoGetCurrentItemId());
 
             _logger.LogInformation("Encoding {FilePath}", _downloadedFilePath);
             _process?.Dispose();
@@ -482,7 +481,7 @@ public class DownloadThread : IThread
         catch (Exception e)
         {
             _logger.LogError(e, "Encoding failed for: {File}", _downloadedFilePath);
-            OnError?.Invoke(this, e.Message, DoGetCurrentItemIndex());
+            OnError?.Invoke(this, e.Message, DoGetCurrentItemId());
             _retryCount = 0;
             DoProcessNextVideo();
         }
@@ -538,13 +537,13 @@ public class DownloadThread : IThread
         _logger.LogInformation("Retry count: {Count}", _retryCount);
         _logger.LogInformation("Retrying to download for {Index}", _index);
         OnProgress?.Invoke(this, new YtdlpOutputParsed { ProgressInfo = "Retrying to download" }, 0,
-            DoGetCurrentItemIndex());
+            DoGetCurrentItemId());
         // The wait grows linearly: 1 s before the first retry, up to 5 s before the fifth, which
         // is 15 s of waiting in all. It blocks the thread that raised Exited.
         Thread.Sleep(1000 * _retryCount);
         if (_isStoppedByUser)
         {
-            OnDone?.Invoke(this, "Stopped by user", false, DoGetCurrentItemIndex());
+            OnDone?.Invoke(this, "Stopped by user", false, DoGetCurrentItemId());
             return;
         }
         DoDownload();
@@ -582,16 +581,16 @@ public class DownloadThread : IThread
         {
             LogHelper.WriteBackendOutput(_programName, type, _output.ToString(), "success");
             if (_processType == ProcessType.Download)
-                OnDone?.Invoke(this, "Downloaded with success", true, DoGetCurrentItemIndex());
+                OnDone?.Invoke(this, "Downloaded with success", true, DoGetCurrentItemId());
             else
-                OnDone?.Invoke(this, "Downloaded and encoded with success", true, DoGetCurrentItemIndex());
+                OnDone?.Invoke(this, "Downloaded and encoded with success", true, DoGetCurrentItemId());
             return false;
         }
 
         if (_isStoppedByUser)
         {
             _logger.LogInformation("Stopped by user.");
-            OnDone?.Invoke(this, "Stopped by user", false, DoGetCurrentItemIndex());
+            OnDone?.Invoke(this, "Stopped by user", false, DoGetCurrentItemId());
             LogHelper.WriteBackendOutput(_programName, type, _errorOutput.ToString(), "error");
             return false;
         }
@@ -599,12 +598,12 @@ public class DownloadThread : IThread
         if (_processType == ProcessType.Download)
         {
             _logger.LogError("Download failed. Exit code: {Code}", process.ExitCode);
-            OnDone?.Invoke(this, "Download failed", false, DoGetCurrentItemIndex());
+            OnDone?.Invoke(this, "Download failed", false, DoGetCurrentItemId());
         }
         else
         {
             _logger.LogError("Encode failed. Exit code: {Code}", process.ExitCode);
-            OnDone?.Invoke(this, "Encode failed", false, DoGetCurrentItemIndex());
+            OnDone?.Invoke(this, "Encode failed", false, DoGetCurrentItemId());
         }
 
         LogHelper.WriteBackendOutput(_programName, type, _errorOutput.ToString(), "error");

@@ -55,7 +55,7 @@ public class SingleDownloadThread : IThread
     private string _previousProgress = string.Empty;
     private int _retryCount;
     private ProcessType _processType = ProcessType.Download;
-    private DownloadParameters _downloadParmeters = new();
+    private DownloadParameters _downloadParameters = new();
     private VideoListItem _videoListItem = new();
     private double _currentFileDuration;
     private int _updateCounter ;
@@ -80,7 +80,7 @@ public class SingleDownloadThread : IThread
     {
         _licenceResult = licenceResult;
         _programName = programName;
-        _downloadParmeters = downloadParameters;
+        _downloadParameters = downloadParameters;
         _retryCount = 0;
         _processType = ProcessType.Download;
         _state = SingleDownloadThreadState.Downloading;
@@ -175,7 +175,7 @@ public class SingleDownloadThread : IThread
 
     private string DoGetFileNameCommandLine(VideoListItem videoItem)
     {
-        return _downloadCommandlineGenerator.GetFileNameCommandline(_programName, videoItem, _licenceResult, _downloadParmeters.BrowserIndex, _downloadParmeters.OutputFolder, _downloadParmeters.CreateSubfolders, _downloadParmeters.EmbedCoverArt, _downloadParmeters.SkipSponsor,  _downloadParmeters.Proxy);
+        return _downloadCommandlineGenerator.GetFileNameCommandline(_programName, videoItem, _licenceResult, _downloadParameters.BrowserIndex, _downloadParameters.OutputFolder, _downloadParameters.CreateSubfolders, _downloadParameters.EmbedCoverArt, _downloadParameters.SkipSponsor,  _downloadParameters.Proxy);
     }
 
     private string DoGetEncodeCommandLine(Conversion.VideoConversionProfile videoConversionProfile)
@@ -223,7 +223,7 @@ public class SingleDownloadThread : IThread
     private void DoGetCommandLine(VideoListItem videoItem)
     {
         // https://github.com/yt-dlp/yt-dlp
-        _commandLineResult = _downloadCommandlineGenerator.GetDownloadCommandline(_programName, videoItem, _licenceResult, _downloadParmeters.BrowserIndex, _downloadParmeters.OutputFolder, _downloadParmeters.CreateSubfolders, _downloadParmeters.EmbedCoverArt, _downloadParmeters.SkipSponsor, _downloadParmeters.Proxy);
+        _commandLineResult = _downloadCommandlineGenerator.GetDownloadCommandline(_programName, videoItem, _licenceResult, _downloadParameters.BrowserIndex, _downloadParameters.OutputFolder, _downloadParameters.CreateSubfolders, _downloadParameters.EmbedCoverArt, _downloadParameters.SkipSponsor, _downloadParameters.Proxy);
     }
 
     /// <summary>

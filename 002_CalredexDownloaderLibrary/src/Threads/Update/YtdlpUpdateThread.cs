@@ -46,11 +46,8 @@ namespace Calredex.Downloader.Library.Threads.Update
             {
                 _logger.LogInformation("Checking yt-dlp.exe update.");
                 OnProgress?.Invoke(this, "Checking yt-dlp update...", false, 0);
-                var cmd = $"\"{_ytDlpFilePath}\"";
-                var args = "-U";
-
-                var startInfo = ProcessRunHelper.Run(cmd, args);
-                if (startInfo.ExitCode != 0)
+                var updateResult = ProcessRunHelper.Run($"\"{_ytDlpFilePath}\"", "-U");
+                if (updateResult.ExitCode != 0)
                 {
                     OnProgress?.Invoke(this, "Getting local version...", false, 0);
                     var localVersion = ProcessRunHelper.Run($"\"{_ytDlpFilePath}\"", "--version");

@@ -192,7 +192,7 @@ namespace Calredex.Downloader.Library.Threads.VideoInfo
                         Proxy = _proxy
                     };
 
-                    var videoResult = _videoHandler.GetVideoItem(options, _licenceResult, null, null, true); ;
+                    var videoResult = _videoHandler.GetVideoItem(options, _licenceResult, null, null, true);
                     if (!videoResult.Success || videoResult.Value == null)
                     {
                         _logger.LogError("Failed to get video info for {Url} {Message}", url, videoResult?.Message);

@@ -55,8 +55,8 @@ namespace Calredex.Downloader.Library.Threads.VideoInfo
             accountManager.LoadAccounts();
             _videoHandler.SetAccountManager(accountManager);
             _videoHandler.SetAppName(appName);
-            var t1 = new Thread(DoGetVideoInfo);
-            t1.Start();
+            var thread = new Thread(DoGetVideoInfo);
+            thread.Start();
         }
 
         private void DoGetVideoInfo()
